@@ -3,12 +3,13 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
 
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.X509;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 
 namespace Kz.BelvaTro.CPWrapper
 {
+    using Asn1 = Org.BouncyCastle.Asn1;
+
     public class CpTumar
     {
         internal const uint PUBLICKEYBLOB_OCSP = 65;
@@ -19,6 +20,11 @@ namespace Kz.BelvaTro.CPWrapper
         internal const uint CRYPT_NEWKEYSET = 0x8;
         internal const uint CRYPT_VERIFYCONTEXT = 0xF0000000;
         internal const uint CRYPT_EXPORTABLE = 0x00000001;
+
+        internal enum CProv : uint
+        {
+            CRYPT_VERIFYCONTEXT = CpTumar.CRYPT_VERIFYCONTEXT
+        }
 
         /// <summary>
         /// Algorithm identifiers are composed as class | type | sid. For example, (5 &lt;&lt; 13) |
@@ -555,6 +561,10 @@ namespace Kz.BelvaTro.CPWrapper
 
             byte[] keySecret;
 
+            internal X509Name Issuer => dnIssuerRecipient;
+            internal DerInteger SerialNumber => snRecipient;
+            internal byte[] KeySecret => keySecret;
+
             /// <summary>
             /// Expects exactly the shape described above. Any other element types throw
             /// InvalidCastException from the casts.
@@ -563,7 +573,7 @@ namespace Kz.BelvaTro.CPWrapper
             {
                 //0-Issuer
                 //1-Serial
-                dnIssuerRecipient = new X509Name((Asn1Sequence)(((DerSequence)(der[0]))[0])); ;
+                dnIssuerRecipient = X509Name.GetInstance((Asn1Sequence)(((DerSequence)(der[0]))[0])); ;
                 snRecipient = (DerInteger)(((DerSequence)(der[0]))[1]);
 
                 //1
@@ -581,7 +591,7 @@ namespace Kz.BelvaTro.CPWrapper
                 this.keySecret = rg.keySecret;
             }
 
-            internal RecipientInfGamma(Kz.BelvaTro.X509.X509Certificate certRecipient, byte[] enc)
+            internal RecipientInfGamma(Org.BouncyCastle.X509.X509Certificate certRecipient, byte[] enc)
             {
                 keySecret = enc;
                 dnIssuerRecipient = certRecipient.IssuerDN;

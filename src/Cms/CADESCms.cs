@@ -1,25 +1,20 @@
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.Esf;
-using Kz.BelvaTro.Asn1.Ess;
-using Kz.BelvaTro.Asn1.Gost;
-using Kz.BelvaTro.Asn1.Ocsp;
-using Kz.BelvaTro.Asn1.Pkcs;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Esf;
+using Org.BouncyCastle.Asn1.Ess;
+using Org.BouncyCastle.Asn1.Ocsp;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
 using Kz.BelvaTro.Cades;
-using Kz.BelvaTro.Cades.Signature;
 using Kz.BelvaTro.Crypto;
 using Kz.BelvaTro.Crypto.Digests;
-using Kz.BelvaTro.Ocsp;
-using Kz.BelvaTro.Security;
-using Kz.BelvaTro.Tsp;
-using Kz.BelvaTro.Util;
-using Kz.BelvaTro.Utilities;
-using Kz.BelvaTro.Utilities.Collections;
-using Kz.BelvaTro.Utilities.Encoders;
-using Kz.BelvaTro.Utilities.IO;
-using Kz.BelvaTro.X509;
-using Kz.BelvaTro.X509.Store;
+using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.X509;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,9 +23,14 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using Org.BouncyCastle.Cms;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
+using IDigest = Org.BouncyCastle.Crypto.IDigest;
 
 namespace Kz.BelvaTro.Cms
 {
+    using Asn1 = Org.BouncyCastle.Asn1;
+
     public class CADESCms
     {
         public AsymmetricKeyParameter privateKey;
@@ -373,7 +373,7 @@ namespace Kz.BelvaTro.Cms
                     }
                 }
                 X509Name name = cert.IssuerDN;
-                CertificateID id = new CertificateID(digestAlgotirhm, keyId, name, cert.SerialNumber);
+                CertificateID id = helper.CreateCertificateID(digestAlgotirhm, keyId, name, cert.SerialNumber);
                 OcspReqGenerator orgen = new OcspReqGenerator();
                 orgen.AddRequest(id);
                 orgen.SetRequestorName(cert.SubjectDN);
@@ -707,7 +707,7 @@ namespace Kz.BelvaTro.Cms
                         }
 
                         signerResult.IsSignatureValid = true;
-                        this.BuildCertificateChain(signerResult, this.validationParameters);
+                        BuildCertificateChain(signerResult, this.validationParameters);
 
 
                         if (si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificateV2].AttrType.GetID() ==
@@ -1055,7 +1055,7 @@ namespace Kz.BelvaTro.Cms
 
             var pool = new List<X509Certificate>();
 
-            foreach (var c in validationParameters.ExtraCertificates)
+            foreach (X509Certificate c in validationParameters.ExtraCertificates)
                 pool.Add(c);
 
             if (!string.IsNullOrEmpty(validationParameters.ServiceCertificateIncludedDirecory) && Directory.Exists(validationParameters.ServiceCertificateIncludedDirecory))

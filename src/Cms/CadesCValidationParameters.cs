@@ -1,5 +1,5 @@
-using Kz.BelvaTro.Tsp;
-using Kz.BelvaTro.X509;
+using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.X509;
 
 using System.Collections;
 

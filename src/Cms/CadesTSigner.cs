@@ -1,17 +1,20 @@
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.Esf;
-using Kz.BelvaTro.Asn1.Ocsp;
-using Kz.BelvaTro.Asn1.Pkcs;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Esf;
+using Org.BouncyCastle.Asn1.Ocsp;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
 using Kz.BelvaTro.Crypto;
 using Kz.BelvaTro.Crypto.Operators;
-using Kz.BelvaTro.Ocsp;
-using Kz.BelvaTro.Utilities.Collections;
-using Kz.BelvaTro.X509;
+using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Cms;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace Kz.BelvaTro.Cms
 {
+    using Asn1 = Org.BouncyCastle.Asn1;
+
 	/// <summary>
 	/// Builds a signature with the signed content embedded, then attaches a signature timestamp and
 	/// revocation values as unsigned attributes.

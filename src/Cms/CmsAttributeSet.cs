@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1.Cms;
 
 namespace Kz.BelvaTro.Cms;
 

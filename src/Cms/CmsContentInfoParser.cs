@@ -1,7 +1,8 @@
 using System.IO;
 
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.Asn1.Cms;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Cms;
 
 namespace Kz.BelvaTro.Cms
 {

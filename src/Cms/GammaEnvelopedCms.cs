@@ -1,22 +1,22 @@
 using System;
 using System.Collections;
 using System.Security.Cryptography;
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.X509;
 using Kz.BelvaTro.Asn1.Gamma;
-using Kz.BelvaTro.X509;
+using Org.BouncyCastle.X509;
 using Kz.BelvaTro.Crypto;
 using Kz.BelvaTro.Crypto.Digests;
-using Kz.BelvaTro.Crypto.Parameters;
 using Kz.BelvaTro.src.security;
-using Kz.BelvaTro.GostCryptography.Base;
 using Kz.BelvaTro.CPWrapper;
-using Kz.BelvaTro.Utilities.Encoders;
-using Kz.BelvaTro.Utilities.Collections;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace Kz.BelvaTro.Cms
 {
+    using Asn1 = Org.BouncyCastle.Asn1;
+    using Utilities = Org.BouncyCastle.Utilities;
+
     public class GammaEnvelopedCMS
     {
         public TumarProfile profile;

@@ -1,23 +1,16 @@
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.Utilities;
-using Kz.BelvaTro.Asn1.X509;
-using Kz.BelvaTro.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1;
 using Kz.BelvaTro.Crypto;
-using Kz.BelvaTro.Crypto.Parameters;
-using Kz.BelvaTro.Crypto.Security;
-using Kz.BelvaTro.Utilities.Date;
-using Kz.BelvaTro.Utilities.IO;
-using Kz.BelvaTro.Utilities.IO.Pem;
-using Kz.BelvaTro.Utilities.Collections;
-using Kz.BelvaTro.Utilities.Encoders;
-using Kz.BelvaTro.X509;
-using Kz.BelvaTro.X509.Store;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.X509;
 using System;
-using Kz.BelvaTro.Crypto.Asn1;
 using Kz.BelvaTro.src.security;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
+using Org.BouncyCastle.Cms;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace Kz.BelvaTro.Cms
 {
@@ -256,7 +249,7 @@ namespace Kz.BelvaTro.Cms
                 foreach (var attr in set.Attributes)
                 {
                     vec.Add(
-                        new Kz.BelvaTro.Asn1.Cms.Attribute(
+                        new Org.BouncyCastle.Asn1.Cms.Attribute(
                             new DerObjectIdentifier(attr.Oid),
                             new DerSet(Asn1Object.FromByteArray(attr.Value))
                         )
@@ -274,7 +267,7 @@ namespace Kz.BelvaTro.Cms
                 // enumerate each Attribute, preserving insertion order
                 foreach (Asn1Encodable enc in table.ToAsn1EncodableVector())
                 {
-                    Kz.BelvaTro.Asn1.Cms.Attribute attrAsn1 = Kz.BelvaTro.Asn1.Cms.Attribute.GetInstance(enc);
+                    Org.BouncyCastle.Asn1.Cms.Attribute attrAsn1 = Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance(enc);
                     foreach (Asn1Encodable val in attrAsn1.AttrValues)
                     {
                         string oid = attrAsn1.AttrType.Id;

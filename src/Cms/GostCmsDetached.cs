@@ -1,25 +1,23 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Kz.BelvaTro.Asn1;
-using Kz.BelvaTro.Asn1.Cms;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
 using Kz.BelvaTro.Asn1.Gamma;
-using Kz.BelvaTro.Asn1.X9;
 using Kz.BelvaTro.Cms;
 using Kz.BelvaTro.Crypto;
-using Kz.BelvaTro.Crypto.Parameters;
-using Kz.BelvaTro.GostCryptography.Base;
-using Kz.BelvaTro.Mgf;
-using Kz.BelvaTro.Utilities.Collections;
-using Kz.BelvaTro.X509;
-using Kz.BelvaTro.Math;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.X509;
 using Kz.BelvaTro.Crypto.Digests;
 using Kz.BelvaTro.Crypto.Signers;
 using Kz.BelvaTro.src.security;
 using GostCMS = Kz.BelvaTro.Cms.GostCMS;
+using Org.BouncyCastle.Cms;
 
 namespace Kz.BelvaTro.Cms
 {
+    using Asn1 = Org.BouncyCastle.Asn1;
+
 	public class GostCMSDetached : IDisposable
 	{
 		public AsymmetricKeyParameter privateKey;

@@ -1,6 +1,6 @@
 using System;
 using Kz.BelvaTro.CPWrapper;
-using Kz.BelvaTro.X509;
+using Org.BouncyCastle.X509;
 
 namespace Kz.BelvaTro.Crypto
 {

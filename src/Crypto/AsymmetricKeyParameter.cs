@@ -1,6 +1,6 @@
 using System;
 using Kz.BelvaTro.CPWrapper;
-using Kz.BelvaTro.X509;
+using Org.BouncyCastle.Crypto;
 
 namespace Kz.BelvaTro.Crypto
 {
@@ -166,6 +166,14 @@ namespace Kz.BelvaTro.Crypto
 				hProv = IntPtr.Zero;
 			}
 		}
+		/// <summary>
+		/// Imports a BouncyCastle public key, such as a certificate's, into the provider.
+		/// </summary>
+		public static implicit operator AsymmetricKeyParameter(Org.BouncyCastle.Crypto.AsymmetricKeyParameter key)
+		{
+			return new AsymmetricKeyParameter(key.PublicKey);
+		}
+
 		public void Dispose()
 		{
 			Dispose(true);

@@ -2,9 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Text;
 
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1.Pkcs;
-using Kz.BelvaTro.Asn1.X509;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
 using Kz.BelvaTro.CPWrapper;
 
 namespace Kz.BelvaTro.OCSP
@@ -48,9 +47,9 @@ namespace Kz.BelvaTro.OCSP
 
         public OCSPResponce(object responce)
         {
-            if (responce is Kz.BelvaTro.Asn1.Cms.Attribute)
+            if (responce is Org.BouncyCastle.Asn1.Cms.Attribute)
             {
-                Kz.BelvaTro.Asn1.Cms.Attribute attr = (Kz.BelvaTro.Asn1.Cms.Attribute)responce;
+                Org.BouncyCastle.Asn1.Cms.Attribute attr = (Org.BouncyCastle.Asn1.Cms.Attribute)responce;
                 verify = VerifyOCSPResponce("", attr.AttrValues[0].ToAsn1Object().GetEncoded());
             }
             else throw new ArgumentException("unknown object: " + responce.GetType().Name, "responce");

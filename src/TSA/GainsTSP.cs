@@ -2,9 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Text;
 using Kz.BelvaTro.CPWrapper;
-using Kz.BelvaTro.Asn1.Cms;
 using Kz.BelvaTro.src.security;
-using Attribute = Kz.BelvaTro.Asn1.Cms.Attribute;
+using Attribute = Org.BouncyCastle.Asn1.Cms.Attribute;
+using License = Kz.BelvaTro.src.security.License;
 
 namespace Kz.BelvaTro.TSA
 {

@@ -2,8 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Text;
 using Kz.BelvaTro.CPWrapper;
-using Kz.BelvaTro.Asn1.Cms;
 using Kz.BelvaTro.src.security;
+using License = Kz.BelvaTro.src.security.License;
 
 namespace Kz.BelvaTro.TSA
 {

@@ -6,12 +6,12 @@ using System.Text;
 using System.Xml;
 using System.Security.Cryptography.Xml;
 using Kz.BelvaTro.Crypto;
-using Kz.BelvaTro.Utilities.Encoders;
-using Kz.BelvaTro.X509;
-using Kz.BelvaTro.Asn1.Cms;
-using Kz.BelvaTro.Asn1;
+using Org.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Asn1;
 using System.Diagnostics;
 using Kz.BelvaTro.Crypto.Signers;
+using IDigest = Org.BouncyCastle.Crypto.IDigest;
 
 namespace Kz.BelvaTro.Xml {
     public class XmlSigned
