@@ -871,6 +871,7 @@ namespace Kz.BelvaTro.CPWrapper
                 // The returned profile depends on the temp file name. Its container part is always
                 // "temp_key", whatever blob was passed in.
                 container = NewProfileFromPath(tempPath, pass, ref container);
+                result = container;
             }
             catch (Exception ex)
             {

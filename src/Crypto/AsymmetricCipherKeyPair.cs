@@ -48,8 +48,8 @@ namespace Kz.BelvaTro.Crypto
 			this.GetProfileProperties();
 		}
 		/// <summary>
-		/// Only this constructor keeps the profile name and password, which GetProfileProperties
-		/// later passes to ConvertProfileToUrlSn.
+		/// Keeps the profile name and password of the container that the handles were opened from,
+		/// which GetProfileProperties later passes to ConvertProfileToUrlSn.
 		/// </summary>
 		internal AsymmetricCipherKeyPair(IntPtr hProvGen, IntPtr hKeyGen, string profile_name, string password)
 		{
@@ -66,13 +66,15 @@ namespace Kz.BelvaTro.Crypto
 			this.GetProfileProperties();
 		}
 		/// <summary>
-		/// The password is used to open the profile but is not stored, so Profile and Password stay
-		/// null on this path.
+		/// Keeps the profile and password, which GetProfileProperties passes on to build the key's
+		/// URL.
 		/// </summary>
 		public AsymmetricCipherKeyPair(string profile, string password)
 		{
 			hProv = IntPtr.Zero;
 			hKey = IntPtr.Zero;
+			Profile = profile;
+			Password = password;
 
 			publicParameter = new AsymmetricKeyParameter(false);
 			privateParameter = new AsymmetricKeyParameter(true);
@@ -142,6 +144,7 @@ namespace Kz.BelvaTro.Crypto
 						// frees on every path.
 						System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, tmp2);
 						keySpec = (int)tmp2.dwKeySpec;
+						Profile = tmp2.pwszContainerName;
 						CpTumar.CPAcquireContext(out hProv, tmp2.pwszContainerName, 0);
 
 						if (!CpTumar.CPGetUserKey(hProv, (uint)keySpec, out hKey))
@@ -184,6 +187,8 @@ namespace Kz.BelvaTro.Crypto
 
 			hProv = IntPtr.Zero;
 			hKey = IntPtr.Zero;
+			Profile = profileName;
+			Password = password;
 
 			publicParameter = new AsymmetricKeyParameter(false);
 			privateParameter = new AsymmetricKeyParameter(true);
@@ -379,8 +384,7 @@ namespace Kz.BelvaTro.Crypto
 					throw new Exception("CPGetKeyParam error(sn) - " + CpTumar.GetLastErrorCSP(hProv));
 				}
 
-                // Profile and Password are null here unless the four-argument internal constructor
-                // was used.
+                // Profile and Password are the ones the constructor opened the key with.
                 CpTumar.ConvertProfileToUrlSn(Profile, Password, SerialNumber, ref url);
 				privateParameter.url = url;
             }

@@ -1088,10 +1088,10 @@ namespace Kz.BelvaTro.Xml {
                 IDigest digest1;
 
                 string digestMethodAlgorithm = "http://www.w3.org/2001/04/xmldsig-more#gost34311";
-                string digestMethod = "< ds:DigestMethod Algorithm =\"http://www.w3.org/2001/04/xmldsig-more#gost34311\"></ds:DigestMethod>";
+                string digestMethod = "<ds:DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34311\"></ds:DigestMethod>";
 
                 string signatureMethodAlgorithm = "http://www.w3.org/2001/04/xmldsig-more#gost34310-gost34311";
-                string signatureMethod = "< ds:SignatureMethod Algorithm =\"http://www.w3.org/2001/04/xmldsig-more#gost34310-gost34311\"></ds:SignatureMethod>";
+                string signatureMethod = "<ds:SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34310-gost34311\"></ds:SignatureMethod>";
 
                 if (privKey.Algid == 10826)
                 {
@@ -1101,7 +1101,7 @@ namespace Kz.BelvaTro.Xml {
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog256 + "\"></ds:DigestMethod>";
 
                     signatureMethodAlgorithm = signGost_256;
-                    signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_256 + "\" ></ds:SignatureMethod>";
+                    signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_256 + "\"></ds:SignatureMethod>";
                 }
                 else if (privKey.Algid == 10828)
                 {
@@ -1111,7 +1111,7 @@ namespace Kz.BelvaTro.Xml {
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog512 + "\"></ds:DigestMethod>";
 
                     signatureMethodAlgorithm = signGost_512;
-                    signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_512 + "\" ></ds:SignatureMethod>";
+                    signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_512 + "\"></ds:SignatureMethod>";
                 }
                 else
                 {
@@ -2012,6 +2012,7 @@ namespace Kz.BelvaTro.Xml {
                         if (i1 == 0)
                         {
                             reader.ReadBase64(hashOut, 0, uHashSize);
+                            hashRead = Encoding.UTF8.GetString(Base64.Encode(hashOut));
                             i1 = 1;
                         }
                     }
