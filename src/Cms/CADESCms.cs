@@ -492,6 +492,7 @@ namespace Kz.BelvaTro.Cms
                 CmsSignedData messageCms = new CmsSignedData(input);
                 IStore<X509Certificate> certsStore = messageCms.GetCertificates();
                 cmsCerts = messageCms.input_certs;
+                contentType = messageCms.SignedContentTypeOid;
                 SignerInformationStore repInformation = messageCms.GetSignerInfos();
             }
             catch (Exception ex)
@@ -501,6 +502,7 @@ namespace Kz.BelvaTro.Cms
             foreach (Object obj in repInf.GetSigners())
             {
                 SignerVerificationResult result1 = new SignerVerificationResult();
+                verificationResult.Signers.Add(result1);
                 SignerInformation signer = (SignerInformation)obj;
                 IEnumerator<X509Certificate> signersCerts = allCerts
                         .EnumerateMatches(signer.SignerID).GetEnumerator();

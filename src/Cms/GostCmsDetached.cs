@@ -134,7 +134,7 @@ namespace Kz.BelvaTro.Cms
 
                 //--------------
 
-                CmsSignedData signedData = gen.Generate(CmsSignedGenerator.Data, null, false);
+                CmsSignedData signedData = gen.Generate(CmsSignedGenerator.Data, new CmsProcessableByteArray(this.input), false);
 
                 this.output = signedData.GetEncoded();
             }

@@ -95,7 +95,7 @@ Container("gost2001.p12", User("sign", 0x1004, "Demo User GOST 2001", Gost(Crypt
 
 var rsaGenerator = new RsaKeyPairGenerator();
 rsaGenerator.Init(new KeyGenerationParameters(random, 2048));
-Container("rsa.p12", User("sign", 0x1005, "Demo User RSA", rsaGenerator.GenerateKeyPair(), Signing));
+Container("rsa.p12", User("sign", 0x1005, "Demo User RSA", rsaGenerator.GenerateKeyPair(), Signing | KeyUsage.KeyEncipherment));
 
 var tsa = User("tsa", 0x1006, "Demo TSA", Gost256(), Signing, KeyPurposeID.id_kp_timeStamping);
 Container("tsa.p12", tsa);
