@@ -25,6 +25,21 @@ namespace Security.Tests
             return dir;
         }
 
+        private static readonly Lazy<TsaOcsp.TsaOcspServer> server = new(() => new TsaOcsp.TsaOcspServer(Path.Combine(AppContext.BaseDirectory, "pki"), Password));
+
+        /// <summary>
+        /// The TSA and OCSP stand-in, started on a free loopback port at first use.
+        /// </summary>
+        public static TsaOcsp.TsaOcspServer Server => server.Value;
+
+        public static byte[] Post(string url, byte[] body)
+        {
+            using var client = new HttpClient();
+            var response = client.PostAsync(url, new ByteArrayContent(body)).Result;
+            response.EnsureSuccessStatusCode();
+            return response.Content.ReadAsByteArrayAsync().Result;
+        }
+
         [DllImport("libc")]
         private static extern int setenv(string name, string value, int overwrite);
 

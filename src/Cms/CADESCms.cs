@@ -379,7 +379,7 @@ namespace Kz.BelvaTro.Cms
                 orgen.SetRequestorName(cert.SubjectDN);
                 if (cert != null)
                 {
-                    or = orgen.Generate(signAlgotirhm, null, new X509Certificate[] { cert });
+                    or = orgen.Generate(signAlgotirhm, privateKey, new X509Certificate[] { cert });
 
                 }
                 else

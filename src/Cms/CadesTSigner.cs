@@ -80,8 +80,6 @@ namespace Kz.BelvaTro.Cms
 
 			foreach (var signer in signers)
 			{
-				byte[] digest = signer.GetContentDigest();
-
 				// A signer with no unsigned attributes gets an empty table, so Add always has a
 				// table to extend.
 				var _unsignedAttris = signer.UnsignedAttributes == null ? new AttributeTable(new Asn1EncodableVector()) : signer.UnsignedAttributes;
@@ -118,7 +116,7 @@ namespace Kz.BelvaTro.Cms
 			AttributeTable unsignedAttrs = new AttributeTable(signedProps);
 
 			var signers = signedData.GetSignerInfos().GetSigners().Cast<SignerInformation>().ToList();
-			var newSigners = signers.Select(signer => SignerInformation.ReplaceUnsignedAttributes(signer, unsignedAttrs)).ToList();
+			var newSigners = signers.Select(signer => SignerInformation.ReplaceUnsignedAttributes(signer, signer.UnsignedAttributes.Add(unsignedAttrs[PkcsObjectIdentifiers.IdAAEtsRevocationValues]))).ToList();
 
 			var newSignedInfoStore = new SignerInformationStore(newSigners);
 			var newSignedData = CmsSignedData.ReplaceSigners(signedData, newSignedInfoStore);
@@ -135,7 +133,7 @@ namespace Kz.BelvaTro.Cms
 			if (_crlStore == null)
 				crlArray = Array.Empty<CertificateList>();
 			else
-				crlArray = _crlStore.EnumerateMatches(null).Select(CertificateList.GetInstance).ToArray();
+				crlArray = _crlStore.EnumerateMatches(null).Select(crl => crl.CertificateList).ToArray();
 
 			var ocspArray = _ocspResponses != null
 				? _ocspResponses.Select(resp => BasicOcspResponse.GetInstance(resp.GetEncoded())).ToArray()
