@@ -11,13 +11,13 @@ namespace Kz.BelvaTro.Cms
     /// </summary>
     public class CmsEnvelopedData
     {
-        private readonly EnvelopedData envelopedData;
+        private readonly Org.BouncyCastle.Asn1.Cms.EnvelopedData envelopedData;
 
         public CmsEnvelopedData(byte[] envelopedData)
         {
             try
             {
-                this.envelopedData = EnvelopedData.GetInstance(Asn1Object.FromByteArray(envelopedData));
+                this.envelopedData = Org.BouncyCastle.Asn1.Cms.EnvelopedData.GetInstance(Asn1Object.FromByteArray(envelopedData));
             }
             catch (Exception e)
             {
@@ -49,6 +49,36 @@ namespace Kz.BelvaTro.Cms
         public AttributeTable GetUnprotectedAttributes()
         {
             return envelopedData.UnprotectedAttrs == null ? null : new AttributeTable(envelopedData.UnprotectedAttrs);
+        }
+    }
+
+    /// <summary>
+    /// The EnvelopedData that GammaEnvelopedCMS.Encrypt writes. Unlike BouncyCastle's, it takes
+    /// the provider's recipient infos as they are.
+    /// </summary>
+    public class EnvelopedData : Asn1Encodable
+    {
+        private readonly OriginatorInfo originatorInfo;
+        private readonly Asn1Set recipientInfos;
+        private readonly EncryptedContentInfo encryptedContentInfo;
+        private readonly Asn1Set unprotectedAttrs;
+
+        public EnvelopedData(OriginatorInfo originatorInfo, Asn1Set recipientInfos, EncryptedContentInfo encryptedContentInfo, Asn1Set unprotectedAttrs)
+        {
+            this.originatorInfo = originatorInfo;
+            this.recipientInfos = recipientInfos;
+            this.encryptedContentInfo = encryptedContentInfo;
+            this.unprotectedAttrs = unprotectedAttrs;
+        }
+
+        public override Asn1Object ToAsn1Object()
+        {
+            // RFC 5652: version 2 with an originator or unprotected attributes, else 0.
+            var v = new Asn1EncodableVector(new DerInteger(originatorInfo != null || unprotectedAttrs != null ? 2 : 0));
+            v.AddOptionalTagged(false, 0, originatorInfo);
+            v.Add(recipientInfos, encryptedContentInfo);
+            v.AddOptionalTagged(false, 1, unprotectedAttrs);
+            return new BerSequence(v);
         }
     }
 
