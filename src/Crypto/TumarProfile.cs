@@ -26,7 +26,7 @@ namespace Kz.BelvaTro.Crypto
         public TumarProfile(byte[] blob, bool isPfx, string pass)
         {
             profile_pass = pass;
-            profile_name = CpTumar.NewProfileFromBlob(blob, isPfx ? 1 : 0, pass, ref profile_name);
+            CpTumar.NewProfileFromBlob(blob, isPfx ? 1 : 0, pass, ref profile_name);
             ReadKeys(0);
         }
 

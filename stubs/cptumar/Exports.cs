@@ -25,8 +25,10 @@ public static unsafe class Exports
 
     private static int Fail(Exception e)
     {
-        Provider.LastError = e is ProviderException pe ? pe.Code : e is Org.BouncyCastle.Security.SecurityUtilityException or ArgumentException or IOException or InvalidCastException or FormatException
-            ? unchecked((int)0x80090005) : unchecked((int)0x80090020);
+        // Malformed input that BouncyCastle could not read counts as bad data.
+        Provider.LastError = e is ProviderException pe ? pe.Code
+            : e is ArgumentException or IOException or InvalidCastException or FormatException or InvalidOperationException ? Errors.BadData
+            : Errors.Fail;
         return 0;
     }
 
