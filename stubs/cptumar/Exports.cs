@@ -147,7 +147,7 @@ public static unsafe class Exports
         try
         {
             *phUserKey = 0;
-            *phUserKey = Provider.GetUserKey(hProv, dwKeySpec);
+            *phUserKey = Provider.Add(Provider.UserKey(hProv, dwKeySpec));
             return Ok();
         }
         catch (Exception e) { return Fail(e); }
@@ -368,7 +368,7 @@ public static unsafe class Exports
     {
         try
         {
-            KeyObject key = Provider.Get<Context>(hProv).Keys.FirstOrDefault(k => k.Spec == dwKeySpec) ?? throw new ProviderException(Errors.NoKey);
+            KeyObject key = Provider.UserKey(hProv, dwKeySpec);
             HashObject hash = Provider.Get<HashObject>(hHash);
             if (pbData == null)
             {

@@ -243,11 +243,9 @@ internal static class Provider
         return Add(new Context { Keys = keys });
     }
 
-    public static nint GetUserKey(nint hProv, uint spec)
-    {
-        KeyObject key = Get<Context>(hProv).Keys.FirstOrDefault(k => k.Spec == spec) ?? throw new ProviderException(Errors.NoKey);
-        return Add(key);
-    }
+    /// <summary>The context's first key of the spec.</summary>
+    public static KeyObject UserKey(nint hProv, uint spec)
+        => Get<Context>(hProv).Keys.FirstOrDefault(k => k.Spec == spec) ?? throw new ProviderException(Errors.NoKey);
 
     /// <summary>
     /// The container and key spec that hold the certificate's key, among the containers of the
