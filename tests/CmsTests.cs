@@ -101,7 +101,9 @@ namespace Security.Tests
 
             detached.GenerateCMSInt(0x8022);
 
+            var signed = new CmsSignedData(new CmsProcessableByteArray(Content), detached.output);
             Assert.Null(new CmsSignedData(detached.output).SignedContent);
+            Assert.All(signed.GetSignerInfos().GetSigners(), s => Assert.True(s.Verify(signed.GetCertificates().EnumerateMatches(s.SignerID).Single())));
             Assert.True(VerifiesDetached(detached.output, Content, key.x509Certificate));
             Assert.ThrowsAny<Exception>(() => Assert.True(VerifiesDetached(detached.output, Encoding.ASCII.GetBytes("Payment order 43"), key.x509Certificate)));
             Assert.Throws<Exception>(() => detached.GenerateCMSInt(0x8004));

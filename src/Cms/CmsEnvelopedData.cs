@@ -9,7 +9,7 @@ namespace Kz.BelvaTro.Cms
     /// Reads an envelope written by GammaEnvelopedCMS.Encrypt: an EnvelopedData whose recipient
     /// infos are the provider's RecipientInfGamma entries.
     /// </summary>
-    public class CmsEnvelopedData
+    internal class CmsEnvelopedData
     {
         private readonly Org.BouncyCastle.Asn1.Cms.EnvelopedData envelopedData;
 
@@ -56,7 +56,7 @@ namespace Kz.BelvaTro.Cms
     /// The EnvelopedData that GammaEnvelopedCMS.Encrypt writes. Unlike BouncyCastle's, it takes
     /// the provider's recipient infos as they are.
     /// </summary>
-    public class EnvelopedData : Asn1Encodable
+    internal class EnvelopedData : Asn1Encodable
     {
         private readonly OriginatorInfo originatorInfo;
         private readonly Asn1Set recipientInfos;
@@ -82,7 +82,7 @@ namespace Kz.BelvaTro.Cms
         }
     }
 
-    public class RecipientInformationStore
+    internal class RecipientInformationStore
     {
         private readonly List<RecipientInformation> recipients;
 
@@ -101,7 +101,7 @@ namespace Kz.BelvaTro.Cms
     /// One recipient of an envelope. rid.KeyIdentifier holds the DER of the recipient
     /// certificate's serial number.
     /// </summary>
-    public class RecipientInformation
+    internal class RecipientInformation
     {
         internal readonly RecipientID rid;
         private readonly byte[] encryptedKey;

@@ -130,6 +130,7 @@ namespace Kz.BelvaTro.Cms
                 {
                     this.certificateChain = new ArrayList();
                     this.certificateChain.Add(this.signerCertificate);
+                    gen.AddCertificates(GostCMS.MakeCertStore((X509Certificate[])this.certificateChain.ToArray(typeof(X509Certificate))));
                 }
 
                 //--------------
