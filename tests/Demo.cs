@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using Org.BouncyCastle.X509;
 using Xunit;
 
-// The SDK keeps static state (XmlSigned's last error) and writes PFX blobs to one temp file.
+// The SDK keeps static state (XmlSigned's last error).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Security.Tests

@@ -25,9 +25,27 @@ namespace Security.Tests
         public void BlobConstructor_OpensPfx()
         {
             using var pair = new AsymmetricCipherKeyPair(File.ReadAllBytes(Demo.Pki("gost512.p12")), true, Demo.Password);
+            using var other = new AsymmetricCipherKeyPair(File.ReadAllBytes(Demo.Pki("gost2001.p12")), true, Demo.Password);
+            // Each blob gets a file of its own, readable by this user only, which its URL reopens.
+            string file = pair.Private.url[7..pair.Private.url.IndexOf('?')];
+            var reopened = new AsymmetricKeyParameter(pair.Private.url, (int)CpTumar.AT_SIGNATURE);
 
             Assert.Equal(CpTumar.ECGostSign2015_512, pair.AlgID);
             Assert.Equal(new byte[] { 0x10, 0x03 }, pair.SerialNumber);
+            Assert.Equal(CpTumar.ECGostSign2015_512, reopened.Algid);
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(file));
+        }
+
+        [Fact]
+        public void Dispose_ReleasesEachHandleOnce()
+        {
+            string url = "";
+            int refused = CpTumar.ConvertProfileToUrl("ldap://directory/key", Demo.Password, "", ref url);
+
+            new AsymmetricCipherKeyPair(Demo.Pki("gost256.p12"), Demo.Password).Dispose();
+
+            // No release failed since the refusal, so the provider's last error is still its code.
+            Assert.Equal(refused, CpTumar.GetLastErrorCSP(IntPtr.Zero));
         }
 
         [Fact]
@@ -54,6 +72,8 @@ namespace Security.Tests
             Assert.Equal("file://" + Demo.Pki("gost256.p12") + "?pass=p%26ss", url);
             Assert.Equal("file://" + Demo.Pki("gost256.p12") + "?pass=demo-pass&sn=1002", withSerial);
             Assert.NotEqual(0, CpTumar.ConvertProfileToUrl("ldap://directory/key", Demo.Password, "", ref url));
+            string earlier = "earlier";
+            Assert.Throws<Exception>(() => CpTumar.NewProfileFromPath(Demo.Pki("noextension"), Demo.Password, ref earlier));
         }
 
         [Fact]

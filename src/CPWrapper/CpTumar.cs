@@ -717,6 +717,13 @@ namespace Kz.BelvaTro.CPWrapper
             {
                 throw new Exception(ex.Message);
             }
+            finally
+            {
+                if (hCryptProv != IntPtr.Zero)
+                {
+                    CPReleaseContext(hCryptProv, 0);
+                }
+            }
 
             return lastError;
         }
@@ -790,7 +797,7 @@ namespace Kz.BelvaTro.CPWrapper
                 //Задать параметры провайдера
                 ContInfoEx pbData = new ContInfoEx();
                 //Расширение
-                pbData.cont = types.Substring(1);
+                pbData.cont = types.TrimStart('.');
                 //Устройство
                 pbData.dev = "file";
                 //Полный путь
@@ -810,15 +817,14 @@ namespace Kz.BelvaTro.CPWrapper
                 if (!CPAcquireContext(out hCryptProv, null, CRYPT_VERIFYCONTEXT, IntPtr.Zero))
                 {
                     int lastError = GetLastErrorCSP(hCryptProv);
-                    // On a provider failure, result is returned as passed in, so the caller cannot
-                    // tell it apart from a successful call by the return value alone.
-                    return result;
+                    // A provider failure is thrown with its error code as the message.
+                    throw new Exception(lastError.ToString());
                 }
 
                 if (!CPGetProvParam(hCryptProv, PP_PROF_TO_URL, ref pbData, ref pdwDataLen, 0))
                 {
                     int lastError = GetLastErrorCSP(hCryptProv);
-                    return result;
+                    throw new Exception(lastError.ToString());
                 }
 
                 // The same string is both assigned to the ref parameter and returned.
@@ -842,12 +848,13 @@ namespace Kz.BelvaTro.CPWrapper
 
         /// <summary>
         /// type 0, 1 and 2 choose the extensions "bin", "pfx" and "p12". Any other value leaves the
-        /// extension empty.
+        /// extension empty, and the provider refuses the profile.
         /// </summary>
         internal static string NewProfileFromBlob(byte[] blob, int type, string pass, ref string result)
         {
 
             string container = "";
+            string tempPath = null;
             try
             {
                 string typeOfKey = "";
@@ -858,23 +865,28 @@ namespace Kz.BelvaTro.CPWrapper
                     case 2: typeOfKey = "p12"; break;
                 }
 
-                // Every call writes to the same file name in the temp directory, and
-                // FileMode.Create replaces whatever was there. The file is left in place after the
-                // profile is built.
-                string tempPath = Path.GetTempPath() + @"temp_key." + typeOfKey;
+                // Every call writes a new file of its own in the temp directory, readable by this
+                // user only. The profile opens it for as long as its keys are used, so it is
+                // deleted when the process exits, or at once when the profile cannot be built.
+                tempPath = Path.Combine(Path.GetTempPath(), "temp_key_" + Guid.NewGuid().ToString("N") + "." + typeOfKey);
+                var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows())
+                    options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
 
-                FileStream xfile2 = new FileStream(tempPath, FileMode.Create);
+                FileStream xfile2 = new FileStream(tempPath, options);
 
                 xfile2.Write(blob, 0, blob.Length);
                 xfile2.Close();
 
-                // The returned profile depends on the temp file name. Its container part is always
-                // "temp_key", whatever blob was passed in.
+                // The returned profile's container part is the temp file's name.
                 container = NewProfileFromPath(tempPath, pass, ref container);
                 result = container;
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => File.Delete(tempPath);
             }
             catch (Exception ex)
             {
+                if (tempPath != null)
+                    File.Delete(tempPath);
                 throw new Exception(ex.Message);
 
             }

@@ -435,37 +435,60 @@ namespace Kz.BelvaTro.Crypto
 
 		/// <summary>
 		/// Releases the pair's own key and context first, then the handles held by each parameter.
-		/// A handle is passed on only when it is non-zero.
+		/// A handle is passed on only when it is non-zero, and is zeroed once released, so a
+		/// handle that the pair shares with its private parameter is released once, and a second
+		/// call releases nothing.
 		/// </summary>
 		internal void FreeKeyPair()
 		{
+			// A private parameter that was disposed or finalized first has released the handles it
+			// shares with the pair already.
+			if (privateParameter != null && privateParameter._disposed == 1)
+			{
+				hKey = IntPtr.Zero;
+				hProv = IntPtr.Zero;
+			}
+			if (privateParameter != null && privateParameter.hKey == hKey)
+			{
+				privateParameter.hKey = IntPtr.Zero;
+			}
+			if (privateParameter != null && privateParameter.hProv == hProv)
+			{
+				privateParameter.hProv = IntPtr.Zero;
+			}
 			if (hKey != IntPtr.Zero)
 			{
 				CpTumar.CPDestroyKey(hProv, hKey);
+				hKey = IntPtr.Zero;
 			}
 			if (hProv != IntPtr.Zero)
 			{
 				CpTumar.CPReleaseContext(hProv, 0);
+				hProv = IntPtr.Zero;
 			}
 
 			if (privateParameter != null && privateParameter.hKey != IntPtr.Zero)
 			{
 				CpTumar.CPDestroyKey(privateParameter.hProv, privateParameter.hKey);
+				privateParameter.hKey = IntPtr.Zero;
 			}
 
 			if (publicParameter != null && publicParameter.hKey != IntPtr.Zero)
 			{
 				CpTumar.CPDestroyKey(publicParameter.hProv, publicParameter.hKey);
+				publicParameter.hKey = IntPtr.Zero;
 			}
 
 			if (privateParameter != null && privateParameter.hProv != IntPtr.Zero)
 			{
 				CpTumar.CPReleaseContext(privateParameter.hProv, 0);
+				privateParameter.hProv = IntPtr.Zero;
 			}
 
 			if (publicParameter != null && publicParameter.hProv != IntPtr.Zero)
 			{
 				CpTumar.CPReleaseContext(publicParameter.hProv, 0);
+				publicParameter.hProv = IntPtr.Zero;
 			}
 		}
 
