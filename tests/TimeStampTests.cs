@@ -100,6 +100,7 @@ namespace Security.Tests
             Assert.Equal(0, tsp.status);
             Assert.Equal(new byte[] { 0x10, 0x06 }, tsp.sn_cert);
             Assert.Throws<Win32Exception>(() => new TSPResponce(answer, File.ReadAllBytes(Demo.Pki("ocsp.cer"))));
+            Assert.Throws<Win32Exception>(() => tsp.VerifyTSP(File.ReadAllBytes(Demo.Pki("ocsp.cer")), answer));
             Assert.Throws<Win32Exception>(() => tsp.VerifyTSP(File.ReadAllBytes(Demo.Pki("tsa.cer")), changed));
         }
     }

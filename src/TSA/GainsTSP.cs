@@ -181,10 +181,9 @@ namespace Kz.BelvaTro.TSA
                 throw new Exception("Проблемы с лицензией. Обратитесь к поставщику");
             }
 
-            // This overload encodes the whole attribute, while the Object overload encodes only
-            // its first value.
+            // Like the Object overload, only the first attribute value, the token, is checked.
             Attribute _data = data;
-            ParseTSP(_data.GetEncoded(), cert);
+            ParseTSP(_data.AttrValues[0].ToAsn1Object().GetEncoded(), cert);
         }
 
         /// <summary>

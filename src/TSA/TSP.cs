@@ -157,7 +157,7 @@ namespace Kz.BelvaTro.TSA
             // returning false.
             bool verified = false;
 
-            // Zero-initialised so the cleanup calls after the try get a defined value.
+            // Zero-initialised so the finally block releases only what was acquired.
             IntPtr CP = 0;
             IntPtr hKey = 0;
             IntPtr hHash = 0;
@@ -290,7 +290,7 @@ namespace Kz.BelvaTro.TSA
                 }
 
                 //Проверить правильность ТSА-признака
-                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, IntPtr.Zero, "", 0x20000000u))
+                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, hKey, "", 0x20000000u))
                 {
                     // Only on success. Failure throws with the provider's last error.
                     verified = true;
@@ -305,12 +305,14 @@ namespace Kz.BelvaTro.TSA
             {
                 throw error;
             }
-
-            // Release order is hash, then key, then context, since the first two belong to the
-            // context.
-            CpTumar.CPDestroyHash(CP, hHash);
-            CpTumar.CPDestroyKey(CP, hKey);
-            CpTumar.CPReleaseContext(CP, 0);
+            finally
+            {
+                // Release order is hash, then key, then context, since the first two belong to the
+                // context. Only the handles that were acquired are released, on every path.
+                if (hHash != IntPtr.Zero) { CpTumar.CPDestroyHash(CP, hHash); }
+                if (hKey != IntPtr.Zero) { CpTumar.CPDestroyKey(CP, hKey); }
+                if (CP != IntPtr.Zero) { CpTumar.CPReleaseContext(CP, 0); }
+            }
 
             // Always true when reached.
             return verified;
