@@ -3,6 +3,9 @@ using Kz.BelvaTro.Cms;
 using Kz.BelvaTro.Crypto;
 using Org.BouncyCastle.Asn1.Esf;
 using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Tsp;
@@ -18,13 +21,13 @@ namespace Security.Tests
 
         private static X509Crl Crl() => new X509CrlParser().ReadCrl(File.ReadAllBytes(Demo.Pki("ca.crl")));
 
-        private static (byte[] Message, string Folder) SignCadesC()
+        private static (byte[] Message, string Folder) SignCadesC(string container = "gost256.p12", int keySpec = 2, Func<AsymmetricCipherKeyPair, List<X509Certificate>> chain = null)
         {
-            AsymmetricCipherKeyPair key = CmsTests.Key("gost256.p12");
+            AsymmetricCipherKeyPair key = CmsTests.Key(container, keySpec);
             string folder = Demo.TempDir();
             var cades = new CADESCms(2) { privateKey = key.Private, input = Content };
             cades.signingParameters.SigningCertificate = key.x509Certificate;
-            cades.signingParameters.CertificateChain = new List<X509Certificate> { key.x509Certificate, key.CA_X509Certificate };
+            cades.signingParameters.CertificateChain = chain?.Invoke(key) ?? new List<X509Certificate> { key.x509Certificate, key.CA_X509Certificate };
             cades.signingParameters.TSPurl = Demo.Server.TsaUrl;
             cades.signingParameters.OCSPUrl = Demo.Server.OcspUrl;
             cades.signingParameters.ResponceFolder = folder;
@@ -82,6 +85,46 @@ namespace Security.Tests
             Assert.Contains(errors, e => e.StartsWith("Не найден CRL"));
             Assert.Contains("Errors:", verifier.verificationResult.GetResultToString());
         }
+
+        [Fact]
+        public void CadesC_ChecksEitherSigningCertificateAttribute_AndNeedsATrustedRoot()
+        {
+            // The RSA exchange key signs with SHA-1 and the version 1 attribute.
+            var (sha1, sha1Folder) = SignCadesC("rsa.p12", 1);
+            // A chain without the issuer: the verifier that does not know the CA reaches no root.
+            var (leafOnly, leafFolder) = SignCadesC(chain: key => new List<X509Certificate> { key.x509Certificate });
+            var untrusting = Verifier(leafFolder);
+            untrusting.validationParameters.ExtraCertificates.Clear();
+
+            Assert.True(Verifier(sha1Folder).VerifyCadesC(sha1), Verifier(sha1Folder).verificationResult?.GetResultToString());
+            Assert.NotNull(new CmsSignedData(sha1).GetSignerInfos().GetSigners().Single().SignedAttributes[PkcsObjectIdentifiers.IdAASigningCertificate]);
+            Assert.True(Verifier(leafFolder).VerifyCadesC(leafOnly));
+            Assert.False(untrusting.VerifyCadesC(leafOnly));
+            Assert.Empty(untrusting.verificationResult.Signers.Single().Errors);
+        }
+
+        [Fact]
+        public void CadesC_AsksOcspForEveryChainCertificateButTheSigners()
+        {
+            // The chain need not hold the signer's own certificate.
+            var (message, folder) = SignCadesC(chain: key => new List<X509Certificate> { key.CA_X509Certificate });
+            var noIssuerKeyId = new X509V3CertificateGenerator();
+            var keys = GeneratorUtilities.GetKeyPairGenerator("RSA");
+            keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 1024));
+            var pair = keys.GenerateKeyPair();
+            noIssuerKeyId.SetSerialNumber(BigInteger.One);
+            noIssuerKeyId.SetIssuerDN(new X509Name("CN=No key identifier"));
+            noIssuerKeyId.SetSubjectDN(new X509Name("CN=No key identifier"));
+            noIssuerKeyId.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            noIssuerKeyId.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            noIssuerKeyId.SetPublicKey(pair.Public);
+            X509Certificate root = noIssuerKeyId.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
+
+            Assert.True(File.Exists(Path.Combine(folder, "ocspResp" + Demo.Cert("ca.cer").SerialNumber + ".ocsp")));
+            Assert.Single(new CmsSignedData(message).GetCertificates().EnumerateMatches(null));
+            // No OCSP request can name a certificate without its issuer's key identifier.
+            Assert.ThrowsAny<Exception>(() => SignCadesC(chain: key => new List<X509Certificate> { key.x509Certificate, root }));
+        }
     
 
         private static CadesTSigner TSigner(AsymmetricCipherKeyPair key, bool withRevocation, byte[] token)
@@ -109,9 +152,8 @@ namespace Security.Tests
             var content = new MemoryStream();
             cms.SignedContent.Write(content);
             Assert.Equal(Content, content.ToArray());
-            // The signer puts the token, as an octet string, into an attribute of its own.
-            var timeStamp = Org.BouncyCastle.Asn1.Cms.Attribute.GetInstance(signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken].AttrValues[0]);
-            Assert.Equal(token, Org.BouncyCastle.Asn1.Asn1OctetString.GetInstance(timeStamp.AttrValues[0]).GetOctets());
+            // The attribute's value is the token itself.
+            Assert.Equal(token, signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken].AttrValues[0].GetEncoded());
             var values = RevocationValues.GetInstance(signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAAEtsRevocationValues].AttrValues[0]);
             Assert.Equal(Crl().GetEncoded(), values.GetCrlVals().Single().GetEncoded());
             Assert.Single(values.GetOcspVals());

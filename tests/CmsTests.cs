@@ -117,26 +117,44 @@ namespace Security.Tests
             return set;
         }
 
+        /// <summary>
+        /// One message with the signers of both.
+        /// </summary>
+        private static byte[] BothSigners(byte[] first, byte[] second)
+        {
+            var signed = new CmsSignedData(first);
+            var signers = signed.GetSignerInfos().GetSigners().Concat(new CmsSignedData(second).GetSignerInfos().GetSigners()).ToList();
+            return CmsSignedData.ReplaceSigners(signed, new SignerInformationStore(signers)).GetEncoded();
+        }
+
         [Fact]
         public void ReplaceUnsignedAttribute_ReplacesThemInBothKinds()
         {
             var key = Key("gost256.p12");
+            var other = Key("gost512.p12");
             var detached = new GostCMSDetached { privateKey = key.Private, signerCertificate = key.x509Certificate, input = Content };
             detached.GenerateCMSInt(0x8022);
-            detached.input = detached.output;
-            var attached = new GostCMS { input = SignBes(key) };
+            byte[] first = detached.output;
+            detached.privateKey = other.Private;
+            detached.signerCertificate = other.x509Certificate;
+            detached.GenerateCMSInt(0x8023);
+            detached.input = BothSigners(first, detached.output);
+            var attached = new GostCMS { input = BothSigners(SignBes(key), SignBes(other)) };
 
             detached.ReplaceUnsignedAttribute(Attributes("first", "second"));
             attached.ReplaceUnsignedAttribute(Attributes("first", "second"));
 
-            Assert.True(VerifiesDetached(detached.output, Content, key.x509Certificate));
             foreach (byte[] output in new[] { detached.output, attached.output })
             {
-                SignerInformation signer = new CmsSignedData(output).GetSignerInfos().GetSigners()[0];
+                // Both signers stay, and one of them has the new attributes.
+                var signers = new CmsSignedData(output).GetSignerInfos().GetSigners();
+                Assert.Equal(2, signers.Count);
+                SignerInformation signer = signers.Single(s => s.UnsignedAttributes != null);
                 Assert.Equal(2, signer.UnsignedAttributes.Count);
                 Assert.Equal("second", DerUtf8String.GetInstance(signer.UnsignedAttributes[new DerObjectIdentifier("1.2.398.3.1.1")].AttrValues[0]).GetString());
+                var signed = new CmsSignedData(new CmsProcessableByteArray(Content), output);
+                Assert.All(signed.GetSignerInfos().GetSigners(), s => Assert.True(s.Verify(new[] { key, other }.Single(k => s.SignerID.Match(k.x509Certificate)).x509Certificate)));
             }
-            Assert.True(new CmsSignedData(attached.output).GetSignerInfos().GetSigners()[0].Verify(key.x509Certificate));
             Assert.Equal(Content, attached.Content);
         }
 

@@ -153,7 +153,7 @@ namespace Kz.BelvaTro.Cms
                 signedAttributesTable = signedAttrs;
                 CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
                 generator.AddSigner(privateKey, signingParameters.SigningCertificate, signingParameters.DigestAlgorithm.GetOid(), signedAttributesTable, unsignedAttributesTable);
-                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain.Count];
+                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain?.Count ?? 0];
                 if (signingParameters.CertificateChain != null)
                 {
                     int i = 0;
@@ -221,7 +221,7 @@ namespace Kz.BelvaTro.Cms
                         }
                     }
 
-                    BasicOcspResp[] responses = new BasicOcspResp[certChain.Count() - 1];
+                    BasicOcspResp[] responses = new BasicOcspResp[certChain.Count(c => !c.SerialNumber.Equals(signingParameters.SigningCertificate.SerialNumber))];
                     int j = 0;
                     foreach (var ocspRequestCert in certChain)
                     {
@@ -233,7 +233,7 @@ namespace Kz.BelvaTro.Cms
                                 using (var httpClient = new HttpClient())
                                 {
                                     var requestContent = new ByteArrayContent(ocspRequest);
-                                    requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/timestamp-query");
+                                    requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/ocsp-request");
 
                                     var httpResponse = httpClient.PostAsync(signingParameters.OCSPUrl, requestContent).Result;
 
@@ -261,7 +261,7 @@ namespace Kz.BelvaTro.Cms
                             using (var httpClient = new HttpClient())
                             {
                                 var requestContent = new ByteArrayContent(ocspRequest);
-                                requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/timestamp-query");
+                                requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/ocsp-request");
 
                                 var httpResponse = httpClient.PostAsync(signingParameters.OCSPUrl, requestContent).Result;
 
@@ -297,7 +297,7 @@ namespace Kz.BelvaTro.Cms
                             using (var httpClient = new HttpClient())
                             {
                                 var requestContent = new ByteArrayContent(ocspRequestSign);
-                                requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/timestamp-query");
+                                requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/ocsp-request");
 
                                 var httpResponse = httpClient.PostAsync(signingParameters.OCSPUrl, requestContent).Result;
 
@@ -390,6 +390,7 @@ namespace Kz.BelvaTro.Cms
             }
             catch (Exception)
             {
+                throw;
             }
             return result;
         }
@@ -430,7 +431,7 @@ namespace Kz.BelvaTro.Cms
                 signedAttributesTable = signedAttrs;
                 CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
                 generator.AddSigner(privateKey, signingParameters.SigningCertificate, signingParameters.DigestAlgorithm.GetOid(), signedAttributesTable, unsignedAttributesTable);
-                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain.Count];
+                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain?.Count ?? 0];
                 if (signingParameters.CertificateChain != null)
                 {
                     int i = 0;
@@ -611,10 +612,11 @@ namespace Kz.BelvaTro.Cms
 
                                         result1.IsSignatureTimestampValid = true;
                                         result1.TimestampAuthority = sig.SignerID.Issuer.ToString();
-                                        var t1 = sig.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
+                                        // The time of the stamp is the token's genTime.
+                                        var t1 = ToK.TstInfo.GenTime;
                                         if (t1 != null)
                                         {
-                                            if (t1.AttrValues[0] is Asn1GeneralizedTime Time)
+                                            if (t1 is Asn1GeneralizedTime Time)
                                             {
                                                 DateTime? timestamp = Time.ToDateTime();
                                                 DateTime? SigningTime = result1.SigningTime;
@@ -712,7 +714,7 @@ namespace Kz.BelvaTro.Cms
                         BuildCertificateChain(signerResult, this.validationParameters);
 
 
-                        if (si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificateV2].AttrType.GetID() ==
+                        if (si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificateV2]?.AttrType.GetID() ==
                          PkcsObjectIdentifiers.IdAASigningCertificateV2.GetID())
                         {
                             EssCertIDv2 essCertV2 =
@@ -730,12 +732,12 @@ namespace Kz.BelvaTro.Cms
                                   "Signing certificate doesn\u0027t match the ESS information.");
                             }
                         }
-                        else if (si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificateV2].AttrType.GetID() ==
+                        else if (si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificate]?.AttrType.GetID() ==
                          PkcsObjectIdentifiers.IdAASigningCertificate.GetID())
                         {
                             byte[] expected =
                          SigningCertificate.GetInstance(
-                           (Asn1Sequence)si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificateV2].AttrValues[0]
+                           (Asn1Sequence)si.SignedAttributes?[PkcsObjectIdentifiers.IdAASigningCertificate].AttrValues[0]
                          ).GetCerts()[0].GetCertHash();
                             byte[] actual = DigestUtilities.CalculateDigest(
                               DigestAlgorithm.SHA1.GetOid(),
@@ -999,7 +1001,8 @@ namespace Kz.BelvaTro.Cms
                     }
                 }
 
-                return this.verificationResult.Signers.All(s => s.Errors.Count == 0);
+                // A signer counts only when its chain reached a root that the parameters supply.
+                return this.verificationResult.Signers.All(s => s.Errors.Count == 0 && s.RootCertificate != null);
             }
             catch (Exception ex)
             {
@@ -1151,7 +1154,10 @@ namespace Kz.BelvaTro.Cms
                 try
                 {
                     last.Verify(last);
-                    signerResult.RootCertificate = last;
+                    if (pool.Contains(last))
+                        signerResult.RootCertificate = last;
+                    else
+                        signerResult.Warnings.Add("Root certificate is not among the trusted ones: " + last.SubjectDN?.ToString());
                 }
                 catch
                 {
@@ -1230,7 +1236,8 @@ namespace Kz.BelvaTro.Cms
                 }
             }
 
-            signerResult.IsCompleteRevocationRefsValid = allOk;
+            // The CRL references, when there are any, have been checked first; their result stands.
+            signerResult.IsCompleteRevocationRefsValid = allOk && (signerResult.ListCRL.Count == 0 || signerResult.IsCompleteRevocationRefsValid);
         }
         internal void VerifyCrlsRevocationRefs(SignerVerificationResult signerResult, CadesCValidationParameters verParams)
         {

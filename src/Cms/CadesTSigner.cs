@@ -84,14 +84,10 @@ namespace Kz.BelvaTro.Cms
 				// table to extend.
 				var _unsignedAttris = signer.UnsignedAttributes == null ? new AttributeTable(new Asn1EncodableVector()) : signer.UnsignedAttributes;
 
-				// Every signer receives the same timestamp token bytes.
+				// Every signer receives the same timestamp token, its ContentInfo as the value.
 				AttributeTable tspAttributeTable = _unsignedAttris.Add(
 					PkcsObjectIdentifiers.IdAASignatureTimeStampToken,
-					new Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken,
-						new DerSet(
-							new DerOctetString(_tspResponce)
-						)
-					)
+					Asn1Object.FromByteArray(_tspResponce)
 				);
 
 				var signerNew = SignerInformation.ReplaceUnsignedAttributes(signer, tspAttributeTable);

@@ -211,7 +211,8 @@ namespace Kz.BelvaTro.Cms
                 CmsAttributeAsn1Converter.ToAsn1(new_unsignedAttributes)
             );
 
-            signerStoreReplacement = new SignerInformationStore(sigPart);
+            // The other signers stay as they are.
+            signerStoreReplacement = new SignerInformationStore(signerInfos.GetSigners().Select(s => s == signerInfo ? sigPart : s).ToList());
             
             //Replace the signers within the CMS SignedData object with our updated store
             gen = CmsSignedData.ReplaceSigners(gen, signerStoreReplacement);

@@ -253,7 +253,7 @@ namespace Kz.BelvaTro.Cms
             }
 			catch (Exception exc)
 			{
-				throw new Exception("Ошибка при проверке подписи" + exc.Message);
+				throw new Exception("Ошибка при проверке подписи" + exc.Message, exc);
 			}
 			return ret;
 		}
@@ -273,7 +273,8 @@ namespace Kz.BelvaTro.Cms
                 signerInfo = signer;
             }
             signerInfo = SignerInformation.ReplaceUnsignedAttributes(signerInfo, GostCMS.CmsAttributeAsn1Converter.ToAsn1(new_unsignedAttributes));
-            newSignerStore = new SignerInformationStore(signerInfo);
+            // The other signers stay as they are, the last one replaced.
+            newSignerStore = new SignerInformationStore(signerStore.GetSigners().SkipLast(1).Append(signerInfo).ToList());
             signedData = CmsSignedData.ReplaceSigners(signedData, newSignerStore);
             this.output = signedData.GetEncoded();
         }
