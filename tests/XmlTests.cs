@@ -64,13 +64,22 @@ namespace Security.Tests
             signer.SignXmlAttribute(source, Path.Combine(dir, "3.xml"), "part1", profile);
             var fourth = new MemoryStream();
             signer.SignXmlAttribute(Input(), fourth, "part1", profile);
+            // The reference names the id that the document holds, whatever name the caller gives.
+            var byName = new MemoryStream();
+            signer.SignXmlAttribute(Input(), byName, "item", profile);
 
-            foreach (byte[] signed in new[] { first.ToArray(), File.ReadAllBytes(Path.Combine(dir, "2.xml")), File.ReadAllBytes(Path.Combine(dir, "3.xml")), fourth.ToArray() })
+            foreach (byte[] signed in new[] { first.ToArray(), File.ReadAllBytes(Path.Combine(dir, "2.xml")), File.ReadAllBytes(Path.Combine(dir, "3.xml")), fourth.ToArray(), byName.ToArray() })
             {
                 Assert.Contains("Reference URI=\"#part1\"", Encoding.UTF8.GetString(signed));
                 Assert.True(Verify(signed), signer.GetLastError());
             }
             Assert.True(new XmlSigned().VerifyXmlFile(Path.Combine(dir, "3.xml")));
+            // One verifier takes an element signature, then a whole-document one.
+            var whole = new MemoryStream();
+            signer.SignXmlFile(Input(), whole, profile);
+            var verifier = new XmlSigned();
+            Assert.True(verifier.VerifyXmlFile(new MemoryStream(fourth.ToArray())));
+            Assert.True(verifier.VerifyXmlFile(new MemoryStream(whole.ToArray())), verifier.GetLastError());
         }
 
         [Fact]

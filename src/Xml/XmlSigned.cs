@@ -16,7 +16,7 @@ using IDigest = Org.BouncyCastle.Crypto.IDigest;
 namespace Kz.BelvaTro.Xml {
     public class XmlSigned
     {
-        private static string signed_tag;
+        private string signed_tag;
 
         public static string lastError;
         public static int codeError;
@@ -370,7 +370,7 @@ namespace Kz.BelvaTro.Xml {
             {
                 AsymmetricKeyParameter privKey = null;                
                 byte[] inData = new byte[pkcs12_stream.Length];
-                while (pkcs12_stream.Read(inData, 0, inData.Length) > 0) ;
+                pkcs12_stream.ReadAtLeast(inData, inData.Length, false);
 
                 TumarProfile profile = new TumarProfile(inData, true, pass_key);
                 byte[] cert = null;
@@ -497,7 +497,7 @@ namespace Kz.BelvaTro.Xml {
             {
                 AsymmetricKeyParameter privKey = null;
                 byte[] inData = new byte[pkcs12_stream.Length];
-                while (pkcs12_stream.Read(inData, 0, inData.Length) > 0) ;
+                pkcs12_stream.ReadAtLeast(inData, inData.Length, false);
                 TumarProfile profile = new TumarProfile(inData, true, pass_key);
                 byte[] cert = null;
                 for (int i = 0; i < profile.key_count; i++)
@@ -625,7 +625,7 @@ namespace Kz.BelvaTro.Xml {
 
         public bool VerifyXmlFile(string SignedFileName)
         {
-            StreamReader xmlStream = new StreamReader(SignedFileName, new UTF8Encoding());
+            using StreamReader xmlStream = new StreamReader(SignedFileName, new UTF8Encoding());
             return VerifyXmlFileMain(xmlStream.BaseStream);
         }
 
@@ -1173,7 +1173,7 @@ namespace Kz.BelvaTro.Xml {
                 node4.Attributes.Append(attribute5);
                 XmlNode node5 = xmlDocument.CreateNode(XmlNodeType.Element, "ds", "Reference", "http://www.w3.org/2000/09/xmldsig#");
                 XmlAttribute attribute6 = xmlDocument.CreateAttribute("URI");
-                attribute6.Value = "#" + ElementName;
+                attribute6.Value = "#" + refId;
                 node5.Attributes.Append(attribute6);
                 XmlAttribute attribute7 = xmlDocument.CreateAttribute("xmlns:ds");
                 attribute7.Value = "http://www.w3.org/2000/09/xmldsig#";
@@ -1535,6 +1535,7 @@ namespace Kz.BelvaTro.Xml {
                             if (str2.Contains("&#13;"))
                                 str2 = str2.Replace("&#13;", "");
                             sign = Base64.Decode(str2);
+                            i2 = 1;
                         }
                     }
                     if (reader.Name == "ds:X509Certificate" || reader.Name == "X509Certificate")
@@ -1553,6 +1554,7 @@ namespace Kz.BelvaTro.Xml {
                             if (str3.Contains("&#13;"))
                                 str3 = str3.Replace("&#13;", "");
                             cert = Base64.Decode(str3);
+                            i3 = 1;
                         }
                     }
 
@@ -1751,6 +1753,7 @@ namespace Kz.BelvaTro.Xml {
 
         private bool CheckReference(XmlDocument xmlDocument)
         {
+            signed_tag = "";
             XmlNodeList elGostType = xmlDocument.GetElementsByTagName("Reference");
             if (elGostType.Count == 0)
             {
@@ -2027,6 +2030,7 @@ namespace Kz.BelvaTro.Xml {
                             {
                                 sign[i] = tCert[i];
                             }
+                            i2 = 1;
                         }
                     }
                     if (reader.Name == "ds:X509Certificate" || reader.Name == "X509Certificate")
@@ -2040,6 +2044,7 @@ namespace Kz.BelvaTro.Xml {
                             {
                                 cert[i] = tCert[i];
                             }
+                            i3 = 1;
 
                         }
                     }
