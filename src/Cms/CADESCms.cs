@@ -153,7 +153,7 @@ namespace Kz.BelvaTro.Cms
                 signedAttributesTable = signedAttrs;
                 CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
                 generator.AddSigner(privateKey, signingParameters.SigningCertificate, signingParameters.DigestAlgorithm.GetOid(), signedAttributesTable, unsignedAttributesTable);
-                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain?.Count ?? 0];
+                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain.Count];
                 if (signingParameters.CertificateChain != null)
                 {
                     int i = 0;
@@ -431,7 +431,7 @@ namespace Kz.BelvaTro.Cms
                 signedAttributesTable = signedAttrs;
                 CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
                 generator.AddSigner(privateKey, signingParameters.SigningCertificate, signingParameters.DigestAlgorithm.GetOid(), signedAttributesTable, unsignedAttributesTable);
-                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain?.Count ?? 0];
+                X509Certificate[] certChain = new X509Certificate[signingParameters.CertificateChain.Count];
                 if (signingParameters.CertificateChain != null)
                 {
                     int i = 0;
@@ -1236,8 +1236,7 @@ namespace Kz.BelvaTro.Cms
                 }
             }
 
-            // The CRL references, when there are any, have been checked first; their result stands.
-            signerResult.IsCompleteRevocationRefsValid = allOk && (signerResult.ListCRL.Count == 0 || signerResult.IsCompleteRevocationRefsValid);
+            signerResult.IsCompleteRevocationRefsValid = allOk;
         }
         internal void VerifyCrlsRevocationRefs(SignerVerificationResult signerResult, CadesCValidationParameters verParams)
         {

@@ -370,7 +370,7 @@ namespace Kz.BelvaTro.Xml {
             {
                 AsymmetricKeyParameter privKey = null;                
                 byte[] inData = new byte[pkcs12_stream.Length];
-                pkcs12_stream.ReadAtLeast(inData, inData.Length, false);
+                while (pkcs12_stream.Read(inData, 0, inData.Length) > 0) ;
 
                 TumarProfile profile = new TumarProfile(inData, true, pass_key);
                 byte[] cert = null;
@@ -497,7 +497,7 @@ namespace Kz.BelvaTro.Xml {
             {
                 AsymmetricKeyParameter privKey = null;
                 byte[] inData = new byte[pkcs12_stream.Length];
-                pkcs12_stream.ReadAtLeast(inData, inData.Length, false);
+                while (pkcs12_stream.Read(inData, 0, inData.Length) > 0) ;
                 TumarProfile profile = new TumarProfile(inData, true, pass_key);
                 byte[] cert = null;
                 for (int i = 0; i < profile.key_count; i++)
@@ -1535,7 +1535,6 @@ namespace Kz.BelvaTro.Xml {
                             if (str2.Contains("&#13;"))
                                 str2 = str2.Replace("&#13;", "");
                             sign = Base64.Decode(str2);
-                            i2 = 1;
                         }
                     }
                     if (reader.Name == "ds:X509Certificate" || reader.Name == "X509Certificate")
@@ -1554,7 +1553,6 @@ namespace Kz.BelvaTro.Xml {
                             if (str3.Contains("&#13;"))
                                 str3 = str3.Replace("&#13;", "");
                             cert = Base64.Decode(str3);
-                            i3 = 1;
                         }
                     }
 
@@ -2030,7 +2028,6 @@ namespace Kz.BelvaTro.Xml {
                             {
                                 sign[i] = tCert[i];
                             }
-                            i2 = 1;
                         }
                     }
                     if (reader.Name == "ds:X509Certificate" || reader.Name == "X509Certificate")
@@ -2044,7 +2041,6 @@ namespace Kz.BelvaTro.Xml {
                             {
                                 cert[i] = tCert[i];
                             }
-                            i3 = 1;
 
                         }
                     }
