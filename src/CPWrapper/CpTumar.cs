@@ -63,10 +63,10 @@ namespace Kz.BelvaTro.CPWrapper
         internal const uint HP_PKCS7_CRT_COUNT = 36;
         internal const uint HP_PKCS7_ENUM_CERT = 37;
         internal const uint HP_PKCS7_CERTIFICATE = 35;
-        internal const uint HP_TSTAMP_STSTUS = 46;
+        internal const uint HP_TSTAMP_STATUS = 46;
         internal const uint HP_TIME_STAMP_CRT = 41;
         internal const uint HP_TSTAMP_HASH = 47;
-        internal const uint HP_TSTAMP_POLICIE = 48;
+        internal const uint HP_TSTAMP_POLICY = 48;
         internal const uint HP_TSTAMP_TIME = 49;
         internal const uint HP_TSTAMP_SN = 50;
         internal const uint HP_TSTAMP_DN = 51;
@@ -90,13 +90,8 @@ namespace Kz.BelvaTro.CPWrapper
         internal const uint CRYPT_OBJECT_OCSP = 0x10000000;
         internal const uint CRYPT_OBJECT_TSP = 0x20000000;
 
-        /// <summary>
-        /// Has the same value as PUBLICKEYBLOB_OCSP, so the two can be used interchangeably in
-        /// calls.
-        /// </summary>
-        internal const uint internalKEYBLOB_OCSP = 65;
-        internal const uint internalKEYBLOB_CMP = 57;
-        internal const uint internalKEYBLOB_REQ_P10 = 51;
+        internal const uint PUBLICKEYBLOB_CMP = 57;
+        internal const uint PUBLICKEYBLOB_REQ_P10 = 51;
         internal const uint PKCS7_BASE64_ENCODING = 0x00010000;
         internal const uint SIMPLEBLOB_P7 = 80;
 
@@ -573,7 +568,7 @@ namespace Kz.BelvaTro.CPWrapper
             {
                 //0-Issuer
                 //1-Serial
-                dnIssuerRecipient = X509Name.GetInstance((Asn1Sequence)(((DerSequence)(der[0]))[0])); ;
+                dnIssuerRecipient = X509Name.GetInstance((Asn1Sequence)(((DerSequence)(der[0]))[0]));
                 snRecipient = (DerInteger)(((DerSequence)(der[0]))[1]);
 
                 //1
@@ -873,10 +868,10 @@ namespace Kz.BelvaTro.CPWrapper
                 if (!OperatingSystem.IsWindows())
                     options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
 
-                FileStream xfile2 = new FileStream(tempPath, options);
+                FileStream file = new FileStream(tempPath, options);
 
-                xfile2.Write(blob, 0, blob.Length);
-                xfile2.Close();
+                file.Write(blob, 0, blob.Length);
+                file.Close();
 
                 // The returned profile's container part is the temp file's name.
                 container = NewProfileFromPath(tempPath, pass, ref container);
