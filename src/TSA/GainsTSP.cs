@@ -47,7 +47,7 @@ namespace Kz.BelvaTro.TSA
         {
             // Zero means not acquired. The finally block tests these before releasing.
             IntPtr CP = IntPtr.Zero;
-            IntPtr Hash = IntPtr.Zero;
+            IntPtr hHash = IntPtr.Zero;
             byte[] request = null;
 
             try
@@ -57,20 +57,20 @@ namespace Kz.BelvaTro.TSA
 
                 //Создать хэш; алгоритм хэширования имеет значение, равное значению параметра CALG_TSTINFO, 
                 //т.е. поддерживает формат tsp-запроса (32797)
-                if (!CpTumar.CPCreateHash(CP, 32797, 0, 0, out Hash))
+                if (!CpTumar.CPCreateHash(CP, CpTumar.CALG_TGR3411, 0, 0, out hHash))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 //Осуществить хэширование данных и установить значение хэшируемых данных
-                if (!CpTumar.CPHashData(CP, Hash, data, (uint)data.Length, 0))
+                if (!CpTumar.CPHashData(CP, hHash, data, (uint)data.Length, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 //Запрос на установку параметров ресурса
-                byte[] oid = System.Text.Encoding.ASCII.GetBytes("1.2.3");
-                if (!CpTumar.CPSetHashParam(CP, Hash, 40, oid, 0))
+                byte[] oid = System.Text.Encoding.ASCII.GetBytes(CpTumar.APP_TSP_POLICY);
+                if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_OID, oid, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -79,7 +79,7 @@ namespace Kz.BelvaTro.TSA
                 {
                     //Получить параметры TSP о запросе на возвращение сертификата TSP сервера
                     byte[] cert = BitConverter.GetBytes(1);
-                    if (!CpTumar.CPSetHashParam(CP, Hash, 41, cert, 0))
+                    if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_CRT, cert, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -88,7 +88,7 @@ namespace Kz.BelvaTro.TSA
                 //формирование запроса на TSP-сервер:
                 uint dwLen = 0;
                 //запрос на получение длины запроса по RFC3161
-                if (!CpTumar.CPGetHashParam(CP, Hash, 42, null, ref dwLen, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_REQ, null, ref dwLen, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -97,7 +97,7 @@ namespace Kz.BelvaTro.TSA
                 request = new byte[dwLen];
 
                 //запрос на получение TSP-запроса по RFC3161
-                if (!CpTumar.CPGetHashParam(CP, Hash, 42, request, ref dwLen, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_REQ, request, ref dwLen, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -110,10 +110,10 @@ namespace Kz.BelvaTro.TSA
             {
                 // The hash is only destroyed if CPCreateHash produced it, and always before the
                 // context is released.
-                if (Hash != IntPtr.Zero)
+                if (hHash != IntPtr.Zero)
                 {
                     //Уничтожить хэш и освободить все связанные с ним ресурсы. 
-                    CpTumar.CPDestroyHash(CP, Hash);
+                    CpTumar.CPDestroyHash(CP, hHash);
                 }
                 // The context is released last, after every object created from it.
                 if (CP != IntPtr.Zero)
@@ -143,7 +143,7 @@ namespace Kz.BelvaTro.TSA
     public class TSPResponce
     {
         /// <summary>
-        /// Status from parameter 46 of the response. It is only read after the signature has
+        /// Status from HP_TSTAMP_STATUS of the response. It is only read after the signature has
         /// checked out.
         /// </summary>
         private int status;
@@ -182,8 +182,7 @@ namespace Kz.BelvaTro.TSA
             }
 
             // Like the Object overload, only the first attribute value, the token, is checked.
-            Attribute _data = data;
-            ParseTSP(_data.AttrValues[0].ToAsn1Object().GetEncoded(), cert);
+            ParseTSP(data.AttrValues[0].ToAsn1Object().GetEncoded(), cert);
         }
 
         /// <summary>
@@ -251,7 +250,7 @@ namespace Kz.BelvaTro.TSA
             {
                 //Получить описатель CP и перевести его в режим выполнения Crypto-Pro TSP; этот режим имеет значение
                 //CRYPT_VERIFYCONTEXT и INC_CP_TSP TSP: значение параметра - VERIFY_CONTEXT, INC_CP_TSP
-                CpTumar.CPAcquireContext(out CP, null, 0xF0000000u);
+                CpTumar.CPAcquireContext(out CP, null, CpTumar.CRYPT_VERIFYCONTEXT);
 
                 //Импортировать открытый ключ, с помощью которого будет осуществляться проверка правильности ТSА-признака. 
                 //В качестве открытого ключа выступает ключ centralTSA. Получить сертификат центрального TSA-центра и 
@@ -262,19 +261,19 @@ namespace Kz.BelvaTro.TSA
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
                 //Проверить правильность ТSА-признака
-                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, hKey, "", 0x20000000u))
+                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, hKey, "", CpTumar.CRYPT_OBJECT_TSP))
                 {
                     // The signature is checked first. Fields are read from the response only after
                     // it holds, so nothing is parsed from an unverified response.
                     verified = true;
                     //Создать хэш. Алгортим - 32797, значение данных хэшируемого сообщения - данные TSP
-                    if (!CpTumar.CPCreateHash(CP, 32797, 0, 0, out hHash))
+                    if (!CpTumar.CPCreateHash(CP, CpTumar.CALG_TGR3411, 0, 0, out hHash))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     //Установить значение хэшируемых данных как TSP-ответ
-                    if (!CpTumar.CPSetHashParam(CP, hHash, 45, data, 0))
+                    if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TSTAMP_BODY, data, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -284,7 +283,7 @@ namespace Kz.BelvaTro.TSA
                     // The status buffer is 4 bytes. After this call dw is reused for every later
                     // size query.
                     uint dw = 4;
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 46, result, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_STATUS, result, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -293,7 +292,7 @@ namespace Kz.BelvaTro.TSA
                     status = BitConverter.ToInt32(result, 0);
 
                     //тип параметра - TSP-сертификат сервера
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 33, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_PKCS7_SI_SN, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -301,7 +300,7 @@ namespace Kz.BelvaTro.TSA
                     // Each field uses two calls. The null-buffer call writes the size into dw, and
                     // the second fills the array of that size.
                     sn_cert = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 33, sn_cert, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_PKCS7_SI_SN, sn_cert, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -311,70 +310,70 @@ namespace Kz.BelvaTro.TSA
                     if (status == 0)
                     {
                         //Получить значение хэшируемых данных
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 47, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_HASH, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         hash = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 47, hash, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_HASH, hash, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         //параметры временной метки;
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 48, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_POLICY, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         policy = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 48, policy, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_POLICY, policy, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 49, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_TIME, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         time = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 49, time, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_TIME, time, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 50, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_SN, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         sn = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 50, sn, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_SN, sn, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         //тип параметра - TSP-nonce
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 52, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_NONCE, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         nonce = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 52, nonce, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_NONCE, nonce, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         //тип параметра - distinguish name сервера
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 51, null, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_DN, null, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }
 
                         dn = new byte[dw];
-                        if (!CpTumar.CPGetHashParam(CP, hHash, 51, dn, ref dw, 0))
+                        if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_DN, dn, ref dw, 0))
                         {
                             throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                         }

@@ -71,7 +71,7 @@ namespace Kz.BelvaTro.TSA
         {
             // Handles start at zero so the finally block releases only what was acquired.
             IntPtr CP = IntPtr.Zero;
-            IntPtr Hash = IntPtr.Zero;
+            IntPtr hHash = IntPtr.Zero;
             byte[] request = null;
             try
             {
@@ -79,26 +79,26 @@ namespace Kz.BelvaTro.TSA
                 CpTumar.CPAcquireContext(out CP, profile, 0);
 
                 // Создание Хэш; 32797 - алгоритм TSTINFO
-                if (!CpTumar.CPCreateHash(CP, 32797, 0, 0, out Hash))
+                if (!CpTumar.CPCreateHash(CP, CpTumar.CALG_TGR3411, 0, 0, out hHash))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 // Хэширование данных
-                if (!CpTumar.CPHashData(CP, Hash, data, (uint)data.Length, 0))
+                if (!CpTumar.CPHashData(CP, hHash, data, (uint)data.Length, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 //Запрос на установку параметров ресурса
-                byte[] oid = System.Text.Encoding.ASCII.GetBytes("1.2.3");
-                // Parameter 40 gets the ASCII text of the dotted identifier, not its DER encoding.
-                if (!CpTumar.CPSetHashParam(CP, Hash, 40, oid, 0))
+                byte[] oid = System.Text.Encoding.ASCII.GetBytes(CpTumar.APP_TSP_POLICY);
+                // HP_TIME_STAMP_OID gets the ASCII text of the dotted identifier, not its DER encoding.
+                if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_OID, oid, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
-                // Parameter 41 is set only when asked for. Otherwise the provider's default
+                // HP_TIME_STAMP_CRT is set only when asked for. Otherwise the provider's default
                 // applies.
                 if (request_server_cert)
                 {
@@ -106,7 +106,7 @@ namespace Kz.BelvaTro.TSA
                     byte[] cert = BitConverter.GetBytes(1);
                     // BitConverter.GetBytes(1) gives 4 bytes holding the integer 1 in machine byte
                     // order, e.g. 01 00 00 00 on little-endian.
-                    if (!CpTumar.CPSetHashParam(CP, Hash, 41, cert, 0))
+                    if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_CRT, cert, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
@@ -116,7 +116,7 @@ namespace Kz.BelvaTro.TSA
                 // writes the needed size into dwLen.
                 uint dwLen = 0;
                 //запрос на получение длины запроса по RFC3161
-                if (!CpTumar.CPGetHashParam(CP, Hash, 42, null, ref dwLen, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_REQ, null, ref dwLen, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -124,7 +124,7 @@ namespace Kz.BelvaTro.TSA
                 // The buffer is sized from the length the provider reported. The second call fills
                 // it and may lower dwLen.
                 request = new byte[dwLen];
-                if (!CpTumar.CPGetHashParam(CP, Hash, 42, request, ref dwLen, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TIME_STAMP_REQ, request, ref dwLen, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -137,7 +137,7 @@ namespace Kz.BelvaTro.TSA
             {
                 // The hash is destroyed before its context, since the hash handle was created from
                 // it.
-                if (Hash != IntPtr.Zero) { CpTumar.CPDestroyHash(CP, Hash); }
+                if (hHash != IntPtr.Zero) { CpTumar.CPDestroyHash(CP, hHash); }
                 if (CP != IntPtr.Zero) { CpTumar.CPReleaseContext(CP, 0); }
             }
             // Reached only when every provider call succeeded. Any failure throws a Win32Exception
@@ -166,7 +166,7 @@ namespace Kz.BelvaTro.TSA
             {
                 //Получить описатель CP и перевести его в режим выполнения Crypto-Pro TSP; этот режим имеет значение
                 //CRYPT_ENABLE_CP TSP: значение параметра - VERIFY_CONTEXT, INC_CP_TSP
-                CpTumar.CPAcquireContext(out CP, null, 0xF0000000u);
+                CpTumar.CPAcquireContext(out CP, null, CpTumar.CRYPT_VERIFYCONTEXT);
 
                 //Импортировать открытый ключ, с помощью которого будет осуществляться проверка правильности ТSА-признака. 
                 //В качестве открытого ключа выступает ключ centralTSA. Получить сертификат центрального TSA-центра и 
@@ -178,13 +178,13 @@ namespace Kz.BelvaTro.TSA
                 }
 
                 //Создать хэш. Алгортим - 32797, значение данных хэшируемого сообщения - данные TSP
-                if (!CpTumar.CPCreateHash(CP, 32797, 0, 0, out hHash))
+                if (!CpTumar.CPCreateHash(CP, CpTumar.CALG_TGR3411, 0, 0, out hHash))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 //Установить значение хэшируемых данных как TSP-ответ
-                if (!CpTumar.CPSetHashParam(CP, hHash, 45, data, 0))
+                if (!CpTumar.CPSetHashParam(CP, hHash, CpTumar.HP_TSTAMP_BODY, data, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -194,7 +194,7 @@ namespace Kz.BelvaTro.TSA
                 // dw starts as the 4-byte size of the status buffer. Later, each size query
                 // overwrites it before the matching fill call.
                 uint dw = 4;
-                if (!CpTumar.CPGetHashParam(CP, hHash, 46, result, ref dw, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_STATUS, result, ref dw, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -202,14 +202,14 @@ namespace Kz.BelvaTro.TSA
                 status = BitConverter.ToInt32(result, 0);
                 //тип параметра - TSP-сертификат сервера
 
-                if (!CpTumar.CPGetHashParam(CP, hHash, 33, null, ref dw, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_PKCS7_SI_SN, null, ref dw, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
 
                 // Sized from the length the provider just reported in dw.
                 sn_cert = new byte[dw];
-                if (!CpTumar.CPGetHashParam(CP, hHash, 33, sn_cert, ref dw, 0))
+                if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_PKCS7_SI_SN, sn_cert, ref dw, 0))
                 {
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                 }
@@ -219,78 +219,78 @@ namespace Kz.BelvaTro.TSA
                 if (status == 0)
                 {
                     //Получить значение хэшируемых данных
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 47, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_HASH, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     hash = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 47, hash, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_HASH, hash, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     //параметры временной метки;
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 48, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_POLICY, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     policy = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 48, policy, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_POLICY, policy, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 49, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_TIME, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     time = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 49, time, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_TIME, time, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 50, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_SN, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     sn = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 50, sn, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_SN, sn, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     //тип параметра - TSP-nonce
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 52, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_NONCE, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     nonce = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 52, nonce, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_NONCE, nonce, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     //тип параметра - distinguish name сервера
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 51, null, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_DN, null, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
 
                     dn = new byte[dw];
-                    if (!CpTumar.CPGetHashParam(CP, hHash, 51, dn, ref dw, 0))
+                    if (!CpTumar.CPGetHashParam(CP, hHash, CpTumar.HP_TSTAMP_DN, dn, ref dw, 0))
                     {
                         throw new Win32Exception(CpTumar.GetLastErrorCSP(CP));
                     }
                 }
 
                 //Проверить правильность ТSА-признака
-                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, hKey, "", 0x20000000u))
+                if (CpTumar.CPVerifySignature(CP, IntPtr.Zero, data, (uint)data.Length, hKey, "", CpTumar.CRYPT_OBJECT_TSP))
                 {
                     // Only on success. Failure throws with the provider's last error.
                     verified = true;
