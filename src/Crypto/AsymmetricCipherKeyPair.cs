@@ -88,9 +88,9 @@ namespace Kz.BelvaTro.Crypto
 
 				// Key spec 2 is tried first and 1 only if 2 fails; keySpec records which one
 				// opened. GetProfileProperties may then replace it based on the algorithm id.
-				if (!CpTumar.CPGetUserKey(hProv, 2u, out hKey))
+				if (!CpTumar.CPGetUserKey(hProv, CpTumar.AT_SIGNATURE, out hKey))
 				{
-					if (!CpTumar.CPGetUserKey(hProv, 1u, out hKey))
+					if (!CpTumar.CPGetUserKey(hProv, CpTumar.AT_KEYEXCHANGE, out hKey))
 					{
 						throw new Exception("CPGetUserKey error - " + CpTumar.GetLastErrorCSP(hProv));
 					}
@@ -128,24 +128,24 @@ namespace Kz.BelvaTro.Crypto
 				{
 					// The first call passes a null buffer to learn the size in dwCb. If that size
 					// query fails, neither parameter is created.
-					if (CpTumar.CertGetCertificateContextProperty(cert.Handle, 2u, IntPtr.Zero, ref dwCb))
+					if (CpTumar.CertGetCertificateContextProperty(cert.Handle, CpTumar.CERT_KEY_PROV_INFO_PROP_ID, IntPtr.Zero, ref dwCb))
 					{
 						ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)dwCb);
 
 						if (!CpTumar.CertGetCertificateContextProperty(
 							cert.Handle,
-							2u,
+							CpTumar.CERT_KEY_PROV_INFO_PROP_ID,
 							ptr, ref dwCb))
 						{
 							throw new Exception("CPGetUserKey error - " + System.Runtime.InteropServices.Marshal.GetLastWin32Error().ToString());
 						}
-						var tmp2 = new CpTumar.CryptKeyProvInfo();
+						var provInfo = new CpTumar.CryptKeyProvInfo();
 						// The structure is read from the unmanaged buffer, which the finally block
 						// frees on every path.
-						System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, tmp2);
-						keySpec = (int)tmp2.dwKeySpec;
-						Profile = tmp2.pwszContainerName;
-						CpTumar.CPAcquireContext(out hProv, tmp2.pwszContainerName, 0);
+						System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, provInfo);
+						keySpec = (int)provInfo.dwKeySpec;
+						Profile = provInfo.pwszContainerName;
+						CpTumar.CPAcquireContext(out hProv, provInfo.pwszContainerName, 0);
 
 						if (!CpTumar.CPGetUserKey(hProv, (uint)keySpec, out hKey))
 						{
@@ -199,9 +199,9 @@ namespace Kz.BelvaTro.Crypto
 
 				CpTumar.CPAcquireContext(out hProv, profileUrl, 0);
 
-				if (!CpTumar.CPGetUserKey(hProv, 2u, out hKey))
+				if (!CpTumar.CPGetUserKey(hProv, CpTumar.AT_SIGNATURE, out hKey))
 				{
-					if (!CpTumar.CPGetUserKey(hProv, 1u, out hKey))
+					if (!CpTumar.CPGetUserKey(hProv, CpTumar.AT_KEYEXCHANGE, out hKey))
 					{
 						throw new Exception("CPGetUserKey error - " + CpTumar.GetLastErrorCSP(hProv));
 					}
@@ -248,47 +248,47 @@ namespace Kz.BelvaTro.Crypto
                 // caller stays.
                 switch (AlgID)
 				{
-					case 43578:
+					case CpTumar.ECGostSignature:
 						{
 							keySpec = 2;
 							break;
 						}
-					case 41029:
+					case CpTumar.ECGostExchange:
 						{
 							keySpec = 1;
 							break;
 						}
-					case 41040:
+					case CpTumar.RSA1024Exchange:
 						{
 							keySpec = 1;
 							break;
 						}
-					case 42064:
+					case CpTumar.RSA1024Signature:
 						{
 							keySpec = 2;
 							break;
 						}
-					case 41041:
+					case CpTumar.RSA1536Exchange:
 						{
 							keySpec = 1;
 							break;
 						}
-					case 42065:
+					case CpTumar.RSA1536Signature:
 						{
 							keySpec = 2;
 							break;
 						}
-					case 42066:
+					case CpTumar.RSA2048Signature:
 						{
 							keySpec = 2;
 							break;
 						}
-					case 41042:
+					case CpTumar.RSA2048Exchange:
 						{
 							keySpec = 1;
 							break;
 						}
-					case 10828:
+					case CpTumar.ECGostSign2015_512:
 						{
 							keySpec = 2;
 							break;
@@ -303,19 +303,19 @@ namespace Kz.BelvaTro.Crypto
 							keySpec = 2;
 							break;
 						}
-					case 41035:
+					case CpTumar.ECGostExchange2015_512:
 						{
 							keySpec = 1;
 							break;
 						}
 				}
 				// For these ids PublicKey holds the exported PUBLICKEYBLOB and RawPublicKeyBytes
-				// holds parameter 15. For all other ids PublicKey holds parameter 15 and
+				// holds KP_Y. For all other ids PublicKey holds KP_Y and
 				// RawPublicKeyBytes stays null. If the export size query fails, both stay null and
 				// no error is raised.
-				if (algId == 43578 || algId == 10828 ||
-					 algId == 10826 || algId == 42065 ||
-					 algId == 41045 || algId == 41035)
+				if (algId == CpTumar.ECGostSignature || algId == CpTumar.ECGostSign2015_512 ||
+					 algId == 10826 || algId == CpTumar.RSA1536Signature ||
+					 algId == 41045 || algId == CpTumar.ECGostExchange2015_512)
 				{
 					if (CpTumar.CPExportKey(hProv, hKey, IntPtr.Zero, CpTumar.PUBLICKEYBLOB, 0, null, ref dwCb))
 					{
@@ -325,12 +325,12 @@ namespace Kz.BelvaTro.Crypto
 							throw new Exception("CPGetKeyParam error(gost pub_key) - " + CpTumar.GetLastErrorCSP(hProv));
 						}
 						publicParameter.Algid = algId;
-						if (!CpTumar.CPGetKeyParam(hProv, hKey, 15u, null, ref dwCb, 0))
+						if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_Y, null, ref dwCb, 0))
 						{
 							throw new Exception("CPGetKeyParam error(raw gost key) - " + CpTumar.GetLastErrorCSP(hProv));
 						}
 						publicParameter.RawPublicKeyBytes = new byte[dwCb];
-						if (!CpTumar.CPGetKeyParam(hProv, hKey, 15u, publicParameter.RawPublicKeyBytes, ref dwCb, 0))
+						if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_Y, publicParameter.RawPublicKeyBytes, ref dwCb, 0))
 						{
 							throw new Exception("CPGetKeyParam error(raw gost key) - " + CpTumar.GetLastErrorCSP(hProv));
 						}
@@ -338,12 +338,12 @@ namespace Kz.BelvaTro.Crypto
 				}
 				else
 				{
-					if (!CpTumar.CPGetKeyParam(hProv, hKey, 15u, null, ref dwCb, 0))
+					if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_Y, null, ref dwCb, 0))
 					{
 						throw new Exception("CPGetKeyParam error(rsa PublicKey) - " + CpTumar.GetLastErrorCSP(hProv));
 					}
 					publicParameter.PublicKey = new byte[dwCb];
-					if (!CpTumar.CPGetKeyParam(hProv, hKey, 15u, publicParameter.PublicKey, ref dwCb, 0))
+					if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_Y, publicParameter.PublicKey, ref dwCb, 0))
 					{
 						throw new Exception("CPGetKeyParam error(rsa PublicKey) - " + CpTumar.GetLastErrorCSP(hProv));
 					}
@@ -363,10 +363,10 @@ namespace Kz.BelvaTro.Crypto
 					x509Certificate = parser.ReadCertificate(user_certificate);
 				}
 
-				if (CpTumar.CPGetKeyParam(hProv, hKey, 68u, null, ref dwCb, 0))
+				if (CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_CERTIFICATE_CA, null, ref dwCb, 0))
 				{
 					this.CaCertificate = new byte[dwCb];
-					if (!CpTumar.CPGetKeyParam(hProv, hKey, 68u, CaCertificate, ref dwCb, 0))
+					if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_CERTIFICATE_CA, CaCertificate, ref dwCb, 0))
 					{
 						throw new Exception("CPGetKeyParam error(ca_cert) - " + CpTumar.GetLastErrorCSP(hProv));
 					}
@@ -374,12 +374,12 @@ namespace Kz.BelvaTro.Crypto
 				}
 
 				// Unlike the certificates, the serial number is required.
-				if (!CpTumar.CPGetKeyParam(hProv, hKey, 52u, null, ref dwCb, 0))
+				if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_KEY_SN, null, ref dwCb, 0))
 				{
 					throw new Exception("CPGetKeyParam error(sn) - " + CpTumar.GetLastErrorCSP(hProv));
 				}
 				SerialNumber = new byte[dwCb];
-				if (!CpTumar.CPGetKeyParam(hProv, hKey, 52u, SerialNumber, ref dwCb, 0))
+				if (!CpTumar.CPGetKeyParam(hProv, hKey, CpTumar.KP_KEY_SN, SerialNumber, ref dwCb, 0))
 				{
 					throw new Exception("CPGetKeyParam error(sn) - " + CpTumar.GetLastErrorCSP(hProv));
 				}
