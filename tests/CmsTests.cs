@@ -1,5 +1,6 @@
 using System.Text;
 using Kz.BelvaTro.Cms;
+using Kz.BelvaTro.CPWrapper;
 using Kz.BelvaTro.Crypto;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
@@ -99,14 +100,14 @@ namespace Security.Tests
             var key = Key("gost256.p12");
             var detached = new GostCMSDetached { privateKey = key.Private, signerCertificate = key.x509Certificate, input = Content };
 
-            detached.GenerateCMSInt(0x8022);
+            detached.GenerateCMSInt(CpTumar.CALG_TSTRIBOG32);
 
             var signed = new CmsSignedData(new CmsProcessableByteArray(Content), detached.output);
             Assert.Null(new CmsSignedData(detached.output).SignedContent);
             Assert.All(signed.GetSignerInfos().GetSigners(), s => Assert.True(s.Verify(signed.GetCertificates().EnumerateMatches(s.SignerID).Single())));
             Assert.True(VerifiesDetached(detached.output, Content, key.x509Certificate));
             Assert.ThrowsAny<Exception>(() => Assert.True(VerifiesDetached(detached.output, Encoding.ASCII.GetBytes("Payment order 43"), key.x509Certificate)));
-            Assert.Throws<Exception>(() => detached.GenerateCMSInt(0x8004));
+            Assert.Throws<Exception>(() => detached.GenerateCMSInt(CpTumar.CALG_SHA_160));
         }
 
         private static CmsAttributeSet Attributes(params string[] notes)
@@ -133,11 +134,11 @@ namespace Security.Tests
             var key = Key("gost256.p12");
             var other = Key("gost512.p12");
             var detached = new GostCMSDetached { privateKey = key.Private, signerCertificate = key.x509Certificate, input = Content };
-            detached.GenerateCMSInt(0x8022);
+            detached.GenerateCMSInt(CpTumar.CALG_TSTRIBOG32);
             byte[] first = detached.output;
             detached.privateKey = other.Private;
             detached.signerCertificate = other.x509Certificate;
-            detached.GenerateCMSInt(0x8023);
+            detached.GenerateCMSInt(CpTumar.CALG_TSTRIBOG64);
             detached.input = BothSigners(first, detached.output);
             var attached = new GostCMS { input = BothSigners(SignBes(key), SignBes(other)) };
 

@@ -75,7 +75,7 @@ namespace Kz.BelvaTro.Cms
             try
             {
                 // Получаем доступ к провайдеру.
-                if (false == CpTumar.CPAcquireContext(out hProv, null, 0xF0000000 | 0, (IntPtr)0))
+                if (false == CpTumar.CPAcquireContext(out hProv, null, CpTumar.CRYPT_VERIFYCONTEXT, IntPtr.Zero))
                     throw new System.ComponentModel.Win32Exception("CPAcquireContext error - " + CpTumar.GetLastErrorCSP(hProv));
 
                 // Генерируем сессионный ключ.
@@ -86,7 +86,7 @@ namespace Kz.BelvaTro.Cms
                 if (false == CpTumar.CPImportKey(hProv,
                                                  this.responder_cert.GetPublicKey().PublicKey,
                                                  (uint)this.responder_cert.GetPublicKey().PublicKey.Length,
-                                                 (IntPtr)0,
+                                                 IntPtr.Zero,
                                                  0,
                                                  out hKEK))
                 {
@@ -106,7 +106,7 @@ namespace Kz.BelvaTro.Cms
                 }
 
                 pdwBlobLen = (uint)data.Length;
-                if (false == CpTumar.CPEncrypt(hProv, hKey, (IntPtr)0, true, 0, data, ref pdwBlobLen, ref pdwBlobLen))
+                if (false == CpTumar.CPEncrypt(hProv, hKey, IntPtr.Zero, true, 0, data, ref pdwBlobLen, ref pdwBlobLen))
                 {
                     throw new System.ComponentModel.Win32Exception("CPEncrypt error - " + CpTumar.GetLastErrorCSP(hProv));
                 }
@@ -186,13 +186,12 @@ namespace Kz.BelvaTro.Cms
                 foreach (RecipientInformation recipient in recipients)
                 {
 
-                    TumarProfile _profile = this.profile;
                     byte[] pk_serialNum = new byte[recipient.rid.m_keyIdentifier.Length - 2];
                     Array.Copy(recipient.rid.m_keyIdentifier, 2, pk_serialNum, 0, recipient.rid.m_keyIdentifier.Length - 2);
 
-                    for (int i=0; i<_profile.key_count; i++)
+                    for (int i=0; i<profile.key_count; i++)
                     {
-                        if (_profile.keys[i].keySpec == 1 && Utilities.Arrays.AreEqual(_profile.keys[i].SerialNumber, pk_serialNum))
+                        if (profile.keys[i].keySpec == CpTumar.AT_KEYEXCHANGE && Utilities.Arrays.AreEqual(profile.keys[i].SerialNumber, pk_serialNum))
                         {
                             string profile_url = "";
                             CpTumar.ConvertProfileToUrlSn(profile.profile_name, profile.profile_pass, pk_serialNum, ref profile_url);
@@ -227,7 +226,7 @@ namespace Kz.BelvaTro.Cms
                     this.attributesVector = new Asn1EncodableVector();
                 }
                 DerSet tspSet = new DerSet(Asn1Object.FromByteArray(tsp_blob));
-                this.attributesVector.Add(new Asn1.Cms.Attribute(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.14"), tspSet));
+                this.attributesVector.Add(new Asn1.Cms.Attribute(new DerObjectIdentifier(CpTumar.OID_PKCS9_TIMESTAMPATTR), tspSet));
             }
             catch(System.Exception ex)
             {

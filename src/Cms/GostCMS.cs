@@ -1,6 +1,7 @@
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1;
 using Kz.BelvaTro.Crypto;
+using Kz.BelvaTro.CPWrapper;
 using Org.BouncyCastle.Utilities.IO;
 using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
@@ -61,7 +62,7 @@ namespace Kz.BelvaTro.Cms
                     // Если 32байтовый алгоритм заполняем соответствующие параметры.
                     hash = CmsSignedGenerator.DigestStribog32;
                     break;
-                case 10828:
+                case CpTumar.ECGostSign2015_512:
                     // Если 64байтовый алгоритм заполняем соответствующие параметры.
                     hash = CmsSignedGenerator.DigestStribog64;
                     break;

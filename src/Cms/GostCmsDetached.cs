@@ -11,7 +11,7 @@ using Org.BouncyCastle.X509;
 using Kz.BelvaTro.Crypto.Digests;
 using Kz.BelvaTro.Crypto.Signers;
 using Kz.BelvaTro.src.security;
-using GostCMS = Kz.BelvaTro.Cms.GostCMS;
+using Kz.BelvaTro.CPWrapper;
 using Org.BouncyCastle.Cms;
 
 namespace Kz.BelvaTro.Cms
@@ -86,7 +86,7 @@ namespace Kz.BelvaTro.Cms
                 string digestName = "";
                 switch (algID)
                 {
-                    case 0x801D:
+                    case CpTumar.CALG_TGR3411:
                         {
                             Gost3411Digest uDigest = new Gost3411Digest();
                             uDigest.BlockUpdate(this.input, 0, this.input.Length);
@@ -95,7 +95,7 @@ namespace Kz.BelvaTro.Cms
                             digestName = CmsSignedGenerator.DigestGost3411;
                         }
                         break;
-                    case 0x8022:
+                    case CpTumar.CALG_TSTRIBOG32:
                         {
                             STRIBOGDigest uDigest = new STRIBOGDigest(32);
                             uDigest.BlockUpdate(this.input, 0, this.input.Length);
@@ -104,7 +104,7 @@ namespace Kz.BelvaTro.Cms
                             digestName = CmsSignedGenerator.DigestStribog32;
                         }
                         break;
-                    case 0x8023:
+                    case CpTumar.CALG_TSTRIBOG64:
                         {
                             STRIBOGDigest uDigest = new STRIBOGDigest(64);
                             uDigest.BlockUpdate(this.input, 0, this.input.Length);
@@ -161,17 +161,17 @@ namespace Kz.BelvaTro.Cms
 					throw new ArgumentNullException("No content for sign");
 
 
-				if (privateKey.Algid == (uint)0x2A4A)
+				if (privateKey.Algid == 0x2A4A)
 				{
-					this.GenerateCMSInt(0x8022);
+					this.GenerateCMSInt(CpTumar.CALG_TSTRIBOG32);
 				}
-				else if (privateKey.Algid == (uint)0x2A4C)
+				else if (privateKey.Algid == CpTumar.ECGostSign2015_512)
 				{
-					this.GenerateCMSInt(0x8023);
+					this.GenerateCMSInt(CpTumar.CALG_TSTRIBOG64);
 				}
 				else
 				{
-					this.GenerateCMSInt(0x801D);
+					this.GenerateCMSInt(CpTumar.CALG_TGR3411);
 				}
 
 

@@ -1,3 +1,4 @@
+using Kz.BelvaTro.CPWrapper;
 using Kz.BelvaTro.Crypto.Operators;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Ocsp;
@@ -52,7 +53,8 @@ namespace Kz.BelvaTro
             public void AddSigner(SdkKey privateKey, X509Certificate cert, string digestOid,
                 AttributeTable signedAttributes, AttributeTable unsignedAttributes)
             {
-                bool rsa = privateKey.Algid >= 41040 && privateKey.Algid <= 41042 || privateKey.Algid >= 42064 && privateKey.Algid <= 42066;
+                bool rsa = privateKey.Algid >= CpTumar.RSA1024Exchange && privateKey.Algid <= CpTumar.RSA2048Exchange
+                    || privateKey.Algid >= CpTumar.RSA1024Signature && privateKey.Algid <= CpTumar.RSA2048Signature;
                 var algorithm = Asn1SignatureFactory.Algorithms.FirstOrDefault(a => a.DigestOid == digestOid && a.Name.EndsWith("RSA") == rsa);
                 if (algorithm.Name == null)
                     throw new CmsException("No signature algorithm for digest " + digestOid);

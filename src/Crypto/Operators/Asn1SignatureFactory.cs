@@ -1,3 +1,4 @@
+using Kz.BelvaTro.CPWrapper;
 using Kz.BelvaTro.Crypto.Signers;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
@@ -18,10 +19,10 @@ namespace Kz.BelvaTro.Crypto.Operators
         /// </summary>
         internal static readonly (string Name, string SignatureOid, string DigestOid, uint HashAlgId)[] Algorithms =
         {
-            ("GOST3411WITHECGOST3410", "1.2.643.2.2.3", "1.2.643.2.2.9", 0x801D),
-            ("GOST3411-2012-256WITHECGOST3410-2012-256", "1.2.643.7.1.1.3.2", "1.2.643.7.1.1.2.2", 0x8022),
-            ("GOST3411-2012-512WITHECGOST3410-2012-512", "1.2.643.7.1.1.3.3", "1.2.643.7.1.1.2.3", 0x8023),
-            ("SHA1WITHRSA", "1.2.840.113549.1.1.5", "1.3.14.3.2.26", 0x8004),
+            ("GOST3411WITHECGOST3410", "1.2.643.2.2.3", "1.2.643.2.2.9", CpTumar.CALG_TGR3411),
+            ("GOST3411-2012-256WITHECGOST3410-2012-256", "1.2.643.7.1.1.3.2", "1.2.643.7.1.1.2.2", CpTumar.CALG_TSTRIBOG32),
+            ("GOST3411-2012-512WITHECGOST3410-2012-512", "1.2.643.7.1.1.3.3", "1.2.643.7.1.1.2.3", CpTumar.CALG_TSTRIBOG64),
+            ("SHA1WITHRSA", "1.2.840.113549.1.1.5", "1.3.14.3.2.26", CpTumar.CALG_SHA_160),
             ("SHA256WITHRSA", "1.2.840.113549.1.1.11", "2.16.840.1.101.3.4.2.1", 0x800C),
         };
 
