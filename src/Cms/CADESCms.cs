@@ -7,6 +7,7 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Kz.BelvaTro.Cades;
 using Kz.BelvaTro.Crypto;
+using Kz.BelvaTro.CPWrapper;
 using Kz.BelvaTro.Crypto.Digests;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Security;
@@ -82,7 +83,7 @@ namespace Kz.BelvaTro.Cms
         }
         private void SetDigestAlgorithm()
         {
-            if (privateKey.Algid == 41042)
+            if (privateKey.Algid == CpTumar.RSA2048Exchange)
             {
                 signingParameters.DigestAlgorithm = DigestAlgorithm.SHA1;
                 signingParameters.SignatureAlgorithm = SignatureAlgorithm.RSA;
@@ -92,7 +93,7 @@ namespace Kz.BelvaTro.Cms
                 signingParameters.DigestAlgorithm = DigestAlgorithm.STRIBOG32;
                 signingParameters.SignatureAlgorithm = SignatureAlgorithm.GOST_2015_32;
             }
-            else if (privateKey.Algid == 10828)
+            else if (privateKey.Algid == CpTumar.ECGostSign2015_512)
             {
                 signingParameters.DigestAlgorithm = DigestAlgorithm.STRIBOG64;
                 signingParameters.SignatureAlgorithm = SignatureAlgorithm.GOST_2015_64;
@@ -119,7 +120,7 @@ namespace Kz.BelvaTro.Cms
 
         private byte[] GenerateC()
         {
-            byte[] messgage = null;
+            byte[] message = null;
             try
             {
                 if (signingParameters == null)
@@ -242,12 +243,12 @@ namespace Kz.BelvaTro.Cms
                                         throw new Exception($"Ошибка OCSP: {httpResponse.StatusCode}");
                                     }
 
-                                    var tspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
-                                    var resp = new OcspResp(tspResponse);
-                                    var b = (BasicOcspResp)resp.GetResponseObject();
-                                    responses[j] = b;
+                                    var ocspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
+                                    var resp = new OcspResp(ocspResponse);
+                                    var basicResponse = (BasicOcspResp)resp.GetResponseObject();
+                                    responses[j] = basicResponse;
                                     j++;
-                                    File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspResp" + ocspRequestCert.SerialNumber.ToString() + ".ocsp", tspResponse);
+                                    File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspResp" + ocspRequestCert.SerialNumber.ToString() + ".ocsp", ocspResponse);
                                 }
                             }
                         }
@@ -270,15 +271,15 @@ namespace Kz.BelvaTro.Cms
                                     throw new Exception($"Ошибка OCSP: {httpResponse.StatusCode}");
                                 }
 
-                                var tspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
-                                var resp = new OcspResp(tspResponse);
-                                var b = (BasicOcspResp)resp.GetResponseObject();
-                                responses[j] = b;
+                                var ocspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
+                                var resp = new OcspResp(ocspResponse);
+                                var basicResponse = (BasicOcspResp)resp.GetResponseObject();
+                                responses[j] = basicResponse;
                                 j++;
-                                File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspRespForTsp" + signingParameters.TSPCertificate.SerialNumber.ToString() + ".ocsp", tspResponse);
+                                File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspRespForTsp" + signingParameters.TSPCertificate.SerialNumber.ToString() + ".ocsp", ocspResponse);
                                 if (signingParameters.OCSPCertificate == null)
                                 {
-                                    X509Certificate[] certs = b.GetCerts();
+                                    X509Certificate[] certs = basicResponse.GetCerts();
                                     if (certs != null && certs.Length > 0)
                                     {
                                         signingParameters.OCSPCertificate = certs[0];
@@ -306,12 +307,12 @@ namespace Kz.BelvaTro.Cms
                                     throw new Exception($"Ошибка OCSP: {httpResponse.StatusCode}");
                                 }
 
-                                var tspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
-                                var resp = new OcspResp(tspResponse);
-                                var b = (BasicOcspResp)resp.GetResponseObject();
-                                responses[j] = b;
+                                var ocspResponse = httpResponse.Content.ReadAsByteArrayAsync().Result;
+                                var resp = new OcspResp(ocspResponse);
+                                var basicResponse = (BasicOcspResp)resp.GetResponseObject();
+                                responses[j] = basicResponse;
                                 j++;
-                                File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspRespForOcsp" + signingParameters.OCSPCertificate.SerialNumber.ToString() + ".ocsp", tspResponse);
+                                File.WriteAllBytes(signingParameters.ResponceFolder + "//ocspRespForOcsp" + signingParameters.OCSPCertificate.SerialNumber.ToString() + ".ocsp", ocspResponse);
                             }
                         }
                     }
@@ -319,7 +320,7 @@ namespace Kz.BelvaTro.Cms
                     CadesCGenerator gen = new CadesCGenerator(signingParameters.OcspResponses, signingParameters.CrlStore_);
                     messageCms = gen.CreateCadesC(messageCms, tspResp, signerCert, signingParameters.DigestAlgorithm.GetName(), certChain);
                     contentType = messageCms.SignedContentTypeOid;
-                    messgage = messageCms.GetEncoded();
+                    message = messageCms.GetEncoded();
                 }
                 else
                 {
@@ -331,7 +332,7 @@ namespace Kz.BelvaTro.Cms
                 throw new Exception(ex.Message);
             }
 
-            return messgage;
+            return message;
         }
         internal static string GetOCSPUrl(X509Certificate ocspCert, X509Certificate issuerCert)
         {
@@ -350,10 +351,10 @@ namespace Kz.BelvaTro.Cms
             }
             return url;
         }
-        private byte[] CreateOCSPRequest(X509Certificate cert, string digestAlgotirhm, string signAlgotirhm)
+        private byte[] CreateOCSPRequest(X509Certificate cert, string digestAlgorithm, string signAlgorithm)
         {
             OCSPHelper helper = new OCSPHelper();
-            OcspReq or = null;
+            OcspReq request = null;
             byte[] result = null;
             if (cert == null)
             {
@@ -373,20 +374,20 @@ namespace Kz.BelvaTro.Cms
                     }
                 }
                 X509Name name = cert.IssuerDN;
-                CertificateID id = helper.CreateCertificateID(digestAlgotirhm, keyId, name, cert.SerialNumber);
-                OcspReqGenerator orgen = new OcspReqGenerator();
-                orgen.AddRequest(id);
-                orgen.SetRequestorName(cert.SubjectDN);
+                CertificateID id = helper.CreateCertificateID(digestAlgorithm, keyId, name, cert.SerialNumber);
+                OcspReqGenerator requestGenerator = new OcspReqGenerator();
+                requestGenerator.AddRequest(id);
+                requestGenerator.SetRequestorName(cert.SubjectDN);
                 if (cert != null)
                 {
-                    or = orgen.Generate(signAlgotirhm, privateKey, new X509Certificate[] { cert });
+                    request = requestGenerator.Generate(signAlgorithm, privateKey, new X509Certificate[] { cert });
 
                 }
                 else
                 {
-                    or = orgen.Generate();
+                    request = requestGenerator.Generate();
                 }
-                result = or.GetEncoded();
+                result = request.GetEncoded();
             }
             catch (Exception)
             {
@@ -396,7 +397,7 @@ namespace Kz.BelvaTro.Cms
         }
         private byte[] GenerateB()
         {
-            byte[] messgage = null;
+            byte[] message = null;
             try
             {
                 if (signingParameters == null)
@@ -447,13 +448,13 @@ namespace Kz.BelvaTro.Cms
                 CmsProcessableByteArray content = new CmsProcessableByteArray(input);
                 CmsSignedData messageCms = generator.Generate(content, true);
                 contentType = messageCms.SignedContentTypeOid;
-                messgage = messageCms.GetEncoded();
+                message = messageCms.GetEncoded();
             }
             catch (Exception ex)
             {
                 throw new Exception("Ошибка при создании сообщения " + ex.Message);
             }
-            return messgage;
+            return message;
         }
 
         public bool VerifyCMS()
@@ -482,7 +483,7 @@ namespace Kz.BelvaTro.Cms
             }
 
             IStore<X509Certificate> allCerts = parser.GetCertificates();
-            SignerInformationStore repInf = parser.GetSignerInfos();
+            SignerInformationStore signerInfos = parser.GetSignerInfos();
 
             try
             {
@@ -500,10 +501,10 @@ namespace Kz.BelvaTro.Cms
             {
                 throw new Exception("Неверные данные " + ex.Message);
             }
-            foreach (Object obj in repInf.GetSigners())
+            foreach (Object obj in signerInfos.GetSigners())
             {
-                SignerVerificationResult result1 = new SignerVerificationResult();
-                verificationResult.Signers.Add(result1);
+                SignerVerificationResult signerResult = new SignerVerificationResult();
+                verificationResult.Signers.Add(signerResult);
                 SignerInformation signer = (SignerInformation)obj;
                 IEnumerator<X509Certificate> signersCerts = allCerts
                         .EnumerateMatches(signer.SignerID).GetEnumerator();
@@ -522,10 +523,10 @@ namespace Kz.BelvaTro.Cms
                 }
                 if (signer.Verify(cert))
                 {
-                    result1.IsSignatureValid = true;
-                    result1.SignatureAlgorithm = signer.EncryptionAlgOid;
-                    result1.SignerCertificate = cert;
-                    result1.DigestAlgorithm = signer.DigestAlgOid;
+                    signerResult.IsSignatureValid = true;
+                    signerResult.SignatureAlgorithm = signer.EncryptionAlgOid;
+                    signerResult.SignerCertificate = cert;
+                    signerResult.DigestAlgorithm = signer.DigestAlgOid;
                     if (signer.SignedAttributes != null)
                     {
                         signedAttributesTable = signer.SignedAttributes;
@@ -537,8 +538,7 @@ namespace Kz.BelvaTro.Cms
                             {
                                 if (v.AttrValues[0] is Asn1UtcTime asn1UtcTime)
                                 {
-                                    var SigningTime = asn1UtcTime.ToDateTime();
-                                    result1.SigningTime = SigningTime;
+                                    signerResult.SigningTime = asn1UtcTime.ToDateTime();
                                 }
                             }
                         }
@@ -551,41 +551,41 @@ namespace Kz.BelvaTro.Cms
                             Asn1.Cms.Attribute tspToken = unsignedAttributesTable[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
                             if (tspToken != null)
                             {
-                                result1.HasTimestampToken = true;
+                                signerResult.HasTimestampToken = true;
                                 foreach (Asn1Encodable v in tspToken.AttrValues)
                                 {
-                                    CmsSignedData mes = new CmsSignedData(v.GetEncoded());
+                                    CmsSignedData tokenData = new CmsSignedData(v.GetEncoded());
 
-                                    var t = new TimeStampToken(mes);
-                                    var ToK = t.TimeStampInfo;
-                                    var etst2 = t.GetCertificates();
-                                    var aselector = new AllCertificatesSelector();
-                                    var certlist = etst2.EnumerateMatches(aselector);
+                                    var token = new TimeStampToken(tokenData);
+                                    var tokenInfo = token.TimeStampInfo;
+                                    var tokenCertStore = token.GetCertificates();
+                                    var allSelector = new AllCertificatesSelector();
+                                    var certlist = tokenCertStore.EnumerateMatches(allSelector);
                                     if (certlist != null)
                                     {
-                                        foreach (var u in certlist)
+                                        foreach (var certificate in certlist)
                                         {
-                                            Console.WriteLine($"subject  {u.SubjectDN}");
-                                            Console.WriteLine($"serial: {u.SerialNumber}");
-                                            Console.WriteLine($"date: {u.NotBefore} - {u.NotAfter}");
+                                            Console.WriteLine($"subject  {certificate.SubjectDN}");
+                                            Console.WriteLine($"serial: {certificate.SerialNumber}");
+                                            Console.WriteLine($"date: {certificate.NotBefore} - {certificate.NotAfter}");
                                         }
                                     }
-                                    X509Certificate signerCert3 = null;
-                                    foreach (var sig in mes.GetSignerInfos().GetSigners())
+                                    X509Certificate tsaCert = null;
+                                    foreach (var sig in tokenData.GetSignerInfos().GetSigners())
                                     {
 
-                                        var tcerts = new List<X509Certificate>();
-                                        foreach (var c in mes.GetCertificates().EnumerateMatches(aselector))
+                                        var tokenCerts = new List<X509Certificate>();
+                                        foreach (var c in tokenData.GetCertificates().EnumerateMatches(allSelector))
                                         {
-                                            tcerts.Add(c);
+                                            tokenCerts.Add(c);
                                         }
-                                        if (tcerts.Count == 0)
+                                        if (tokenCerts.Count == 0)
                                         {
                                             if (signingParameters.TSPCertificate != null)
                                             {
                                                 if (signingParameters.TSPCertificate.SerialNumber.Equals(sig.SignerID.SerialNumber) && signingParameters.TSPCertificate.IssuerDN.Equivalent(sig.SignerID.Issuer))
                                                 {
-                                                    signerCert3 = signingParameters.TSPCertificate;
+                                                    tsaCert = signingParameters.TSPCertificate;
                                                 }
                                                 else
                                                 {
@@ -595,45 +595,45 @@ namespace Kz.BelvaTro.Cms
                                         }
                                         else
                                         {
-                                            foreach (var tester in tcerts)
+                                            foreach (var candidate in tokenCerts)
                                             {
-                                                if (tester.SerialNumber.Equals(sig.SignerID.SerialNumber) && tester.IssuerDN.Equivalent(sig.SignerID.Issuer))
+                                                if (candidate.SerialNumber.Equals(sig.SignerID.SerialNumber) && candidate.IssuerDN.Equivalent(sig.SignerID.Issuer))
                                                 {
-                                                    signerCert3 = tester;
-                                                    Console.WriteLine("TSA: " + tester.SubjectDN?.ToString());
+                                                    tsaCert = candidate;
+                                                    Console.WriteLine("TSA: " + candidate.SubjectDN?.ToString());
                                                     break;
                                                 }
                                             }
                                         }
-                                        if (!sig.Verify(signerCert3))
+                                        if (!sig.Verify(tsaCert))
                                         {
                                             throw new ArgumentException("Verifying TSP signature fail");
                                         }
 
-                                        result1.IsSignatureTimestampValid = true;
-                                        result1.TimestampAuthority = sig.SignerID.Issuer.ToString();
+                                        signerResult.IsSignatureTimestampValid = true;
+                                        signerResult.TimestampAuthority = sig.SignerID.Issuer.ToString();
                                         // The time of the stamp is the token's genTime.
-                                        var t1 = ToK.TstInfo.GenTime;
-                                        if (t1 != null)
+                                        var genTime = tokenInfo.TstInfo.GenTime;
+                                        if (genTime != null)
                                         {
-                                            if (t1 is Asn1GeneralizedTime Time)
+                                            if (genTime is Asn1GeneralizedTime generalizedTime)
                                             {
-                                                DateTime? timestamp = Time.ToDateTime();
-                                                DateTime? SigningTime = result1.SigningTime;
+                                                DateTime? timestamp = generalizedTime.ToDateTime();
+                                                DateTime? signingTime = signerResult.SigningTime;
                                                 if (timestamp != null)
                                                 {
 
-                                                    if (SigningTime > timestamp)
+                                                    if (signingTime > timestamp)
                                                     {
-                                                        result1.IsTimestampValid = false;
+                                                        signerResult.IsTimestampValid = false;
                                                         throw new Exception("Error checking TSA: signing time lates TSA");
                                                     }
                                                     else
                                                     {
-                                                        result1.IsTimestampValid = true;
+                                                        signerResult.IsTimestampValid = true;
                                                     }
                                                 }
-                                                result1.TimestampDate = (DateTime)timestamp;
+                                                signerResult.TimestampDate = (DateTime)timestamp;
                                             }
                                         }
                                     }
@@ -1246,7 +1246,7 @@ namespace Kz.BelvaTro.Cms
                 return;
             }
 
-            bool complieteCrlsRefsValid = false;
+            bool completeCrlRefsValid = false;
 
             foreach (var crlRef in signerResult.ListCRL)
             {
@@ -1263,7 +1263,7 @@ namespace Kz.BelvaTro.Cms
                             if (CheckCrlByRef(crlBytes, digestAlg, expectedHash, signerResult, "from parameters"))
                             {
                                 found = true;
-                                complieteCrlsRefsValid = true;
+                                completeCrlRefsValid = true;
 
                             }
                         }
@@ -1279,7 +1279,7 @@ namespace Kz.BelvaTro.Cms
                             if (CheckCrlByRef(crlBytes, digestAlg, expectedHash, signerResult, "from directory (" + Path.GetFileName(file) + ")"))
                             {
                                 found = true;
-                                complieteCrlsRefsValid = true;
+                                completeCrlRefsValid = true;
                             }
                         }
                     }
@@ -1296,7 +1296,7 @@ namespace Kz.BelvaTro.Cms
                 }
             }
 
-            signerResult.IsCompleteRevocationRefsValid = complieteCrlsRefsValid && !signerResult.Errors.Any();
+            signerResult.IsCompleteRevocationRefsValid = completeCrlRefsValid && !signerResult.Errors.Any();
         }
         private bool CheckCrlByRef(byte[] crlBytes, string digestAlgOid, byte[] expectedHash, SignerVerificationResult signerResult, string source)
         {

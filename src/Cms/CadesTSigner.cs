@@ -82,10 +82,10 @@ namespace Kz.BelvaTro.Cms
 			{
 				// A signer with no unsigned attributes gets an empty table, so Add always has a
 				// table to extend.
-				var _unsignedAttris = signer.UnsignedAttributes == null ? new AttributeTable(new Asn1EncodableVector()) : signer.UnsignedAttributes;
+				var unsignedAttributes = signer.UnsignedAttributes == null ? new AttributeTable(new Asn1EncodableVector()) : signer.UnsignedAttributes;
 
 				// Every signer receives the same timestamp token, its ContentInfo as the value.
-				AttributeTable tspAttributeTable = _unsignedAttris.Add(
+				AttributeTable tspAttributeTable = unsignedAttributes.Add(
 					PkcsObjectIdentifiers.IdAASignatureTimeStampToken,
 					Asn1Object.FromByteArray(_tspResponce)
 				);
@@ -102,11 +102,11 @@ namespace Kz.BelvaTro.Cms
 
 		private CmsSignedData AddRevocationValues(CmsSignedData signedData)
 		{
-			var revocationValuesBytes = (CreateRevocationValues());
+			var revocationValues = CreateRevocationValues();
 
 			var signedProps = new Dictionary<DerObjectIdentifier, Object>
 			{
-				{ PkcsObjectIdentifiers.IdAAEtsRevocationValues, new Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsRevocationValues, new DerSet(revocationValuesBytes)) }
+				{ PkcsObjectIdentifiers.IdAAEtsRevocationValues, new Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsRevocationValues, new DerSet(revocationValues)) }
 			};
 
 			AttributeTable unsignedAttrs = new AttributeTable(signedProps);
