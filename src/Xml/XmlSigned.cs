@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Security.Cryptography.Xml;
+using Kz.BelvaTro.CPWrapper;
 using Kz.BelvaTro.Crypto;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.X509;
@@ -134,7 +135,7 @@ namespace Kz.BelvaTro.Xml {
 
                     XmlDsigC14NTransform c14ntr = new XmlDsigC14NTransform(false);
                     Type[] outputTypes = c14ntr.OutputTypes;
-                    string signedInfo1 = "";
+                    string canonicalXml = "";
                     c14ntr.LoadInput(xmlDocument);
                     for (int index = 0; index < outputTypes.Length; ++index)
                     {
@@ -142,10 +143,9 @@ namespace Kz.BelvaTro.Xml {
                         {
                             try
                             {
-                                Type sType = typeof(Stream);
-                                MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                                StreamReader streamReader = new StreamReader((Stream)memoryStream, (Encoding)new UTF8Encoding());
-                                signedInfo1 = streamReader.ReadToEnd();
+                                MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                                StreamReader streamReader = new StreamReader(memoryStream, new UTF8Encoding());
+                                canonicalXml = streamReader.ReadToEnd();
                                 memoryStream.Close();
                                 streamReader.Close();
                                 break;
@@ -160,10 +160,10 @@ namespace Kz.BelvaTro.Xml {
                             c14ntr.GetOutput();
                     }
                     string replace = "&#xD;";
-                    signedInfo1 = signedInfo1.Replace(replace, "");
-                    byte[] bytes1 = new UTF8Encoding().GetBytes(signedInfo1);
+                    canonicalXml = canonicalXml.Replace(replace, "");
+                    byte[] bytes1 = new UTF8Encoding().GetBytes(canonicalXml);
 
-                    uint signType = 32797;
+                    uint signType = CpTumar.CALG_TGR3411;
                     IDigest digest1;
                     string digestMethodAlgorithm = "http://www.w3.org/2001/04/xmldsig-more#gost34311";
                     string digestMethod = "<ds:DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34311\"></ds:DigestMethod>";
@@ -173,16 +173,16 @@ namespace Kz.BelvaTro.Xml {
                     Step("select dig alg", sw);
                     if (privKey.Algid == 10826)
                     {
-                        signType = 32802;
+                        signType = CpTumar.CALG_TSTRIBOG32;
                         digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
                         digestMethodAlgorithm = digestStribog256;
                         digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog256 + "\"></ds:DigestMethod>";
                         signatureMethodAlgorithm = signGost_256;
                         signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_256 + "\"></ds:SignatureMethod>";
                     }
-                    else if (privKey.Algid == 10828)
+                    else if (privKey.Algid == CpTumar.ECGostSign2015_512)
                     {
-                        signType = 32803;
+                        signType = CpTumar.CALG_TSTRIBOG64;
                         digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
                         digestMethodAlgorithm = digestStribog512;
                         digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog512 + "\"></ds:DigestMethod>";
@@ -195,8 +195,8 @@ namespace Kz.BelvaTro.Xml {
                     }
                     Step("select dig alg end/ start calc dig", sw);
                     digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                    byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                    digest1.DoFinal(outvalue1, 0);
+                    byte[] digestValue = new byte[digest1.GetDigestSize()];
+                    digest1.DoFinal(digestValue, 0);
                     Step("calc dig done", sw);
                     SignedInfo signedInfo = new SignedInfo();
                     StringBuilder stringBuilder1 = new StringBuilder();
@@ -210,7 +210,7 @@ namespace Kz.BelvaTro.Xml {
                     stringBuilder1.Append("</ds:Transforms>");
                     stringBuilder1.Append(digestMethod);
                     stringBuilder1.Append("<ds:DigestValue>");
-                    byte[] bytes2 = Base64.Encode(outvalue1);
+                    byte[] bytes2 = Base64.Encode(digestValue);
                     stringBuilder1.Append(Encoding.UTF8.GetString(bytes2));
                     stringBuilder1.Append("</ds:DigestValue>");
                     stringBuilder1.Append("</ds:Reference></ds:SignedInfo>");
@@ -219,8 +219,8 @@ namespace Kz.BelvaTro.Xml {
                     Step("reset dig ", sw);
                     digest1.Reset();
                     digest1.BlockUpdate(bytes3, 0, bytes3.Length);
-                    byte[] outvalue2 = new byte[digest1.GetDigestSize()];
-                    digest1.DoFinal(outvalue2, 0);
+                    byte[] signedInfoDigest = new byte[digest1.GetDigestSize()];
+                    digest1.DoFinal(signedInfoDigest, 0);
                     Step("2 dig done", sw);
                     digest1.Dispose();
                     Step("dispose dig done", sw);
@@ -230,10 +230,10 @@ namespace Kz.BelvaTro.Xml {
                         throw new Exception("Error get keys");
                     }
                     Step("create sign", sw);
-                    ECGost3410Signer dsa1 = new ECGost3410Signer();
-                    dsa1.Init(true, privKey.url);
+                    ECGost3410Signer signer = new ECGost3410Signer();
+                    signer.Init(true, privKey.url);
                     Step("init sign", sw);
-                    byte[] bytes4 = dsa1.GenerateSignature(outvalue2, signType);
+                    byte[] signatureValue = signer.GenerateSignature(signedInfoDigest, signType);
                     Step("gen sign", sw);
                     Step("create xml struct", sw);
                     using (MemoryStream xmlSignedStream = new MemoryStream())
@@ -302,7 +302,7 @@ namespace Kz.BelvaTro.Xml {
                         XmlAttribute attribute15 = xmlDocument.CreateAttribute("xmlns:ds");
                         attribute15.Value = "http://www.w3.org/2000/09/xmldsig#";
                         node10.Attributes.Append(attribute15);
-                        byte[] bytes5 = Base64.Encode(outvalue1);
+                        byte[] bytes5 = Base64.Encode(digestValue);
                         string @string1 = Encoding.UTF8.GetString(bytes5);
                         XmlText xmlText1 = xmlDocument.CreateTextNode("");
                         xmlText1.AppendData(@string1);
@@ -315,7 +315,7 @@ namespace Kz.BelvaTro.Xml {
                         XmlAttribute attribute16 = xmlDocument.CreateAttribute("xmlns:ds");
                         attribute16.Value = "http://www.w3.org/2000/09/xmldsig#";
                         node11.Attributes.Append(attribute16);
-                        byte[] bytes6 = Base64.Encode(bytes4);
+                        byte[] bytes6 = Base64.Encode(signatureValue);
                         string @string2 = Encoding.UTF8.GetString(bytes6);
                         XmlText xmlText2 = xmlDocument.CreateTextNode("");
                         xmlText2.AppendData(@string2);
@@ -659,13 +659,13 @@ namespace Kz.BelvaTro.Xml {
                 tag = "xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"";
                 stringArray[num] = tag;
                 IComparer comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                System.Array.Sort((System.Array)stringArray, comparer);
+                System.Array.Sort(stringArray, comparer);
                 if (stringArray[stringArray.Length - 1].Substring(0, 6) == "xmlns=")
                 {
                     string[] stringArray2 = new string[stringArray.Length];
                     stringArray2[0] = stringArray[stringArray.Length - 1];
-                    System.Array.Copy((System.Array)stringArray, 0, (System.Array)stringArray2, 1, stringArray.Length - 1);
-                    System.Array.Copy((System.Array)stringArray2, (System.Array)stringArray, stringArray2.Length);
+                    System.Array.Copy(stringArray, 0, stringArray2, 1, stringArray.Length - 1);
+                    System.Array.Copy(stringArray2, stringArray, stringArray2.Length);
                 }
                 if (attributeCollection1.Count > 0)
                 {
@@ -680,7 +680,7 @@ namespace Kz.BelvaTro.Xml {
                         }
                     }
                     comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                    System.Array.Sort((System.Array)stringArray2, comparer);
+                    System.Array.Sort(stringArray2, comparer);
                     for (int index = 0, i = 0; index < stringArray.Length; ++index, ++i)
                     {
                         if (stringArray[index] == null)
@@ -709,18 +709,17 @@ namespace Kz.BelvaTro.Xml {
 
                 XmlDsigC14NTransform c14ntr = new XmlDsigC14NTransform(false);
                 Type[] outputTypes = c14ntr.OutputTypes;
-                string signedInfo1 = "";
-                c14ntr.LoadInput((object)xmlDocument);
+                string canonicalXml = "";
+                c14ntr.LoadInput(xmlDocument);
                 for (int index = 0; index < outputTypes.Length; ++index)
                 {
                     if (outputTypes[index] == typeof(Stream))
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream, (Encoding)new UTF8Encoding());
-                            signedInfo1 = streamReader.ReadToEnd();
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream, new UTF8Encoding());
+                            canonicalXml = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
                             break;
@@ -737,11 +736,11 @@ namespace Kz.BelvaTro.Xml {
                 }
 
                 string replace = "&#xD;";
-                signedInfo1 = signedInfo1.Replace(replace, "");
+                canonicalXml = canonicalXml.Replace(replace, "");
 
-                byte[] bytes1 = new UTF8Encoding().GetBytes(signedInfo1);
+                byte[] bytes1 = new UTF8Encoding().GetBytes(canonicalXml);
 
-                uint signType = 32797;
+                uint signType = CpTumar.CALG_TGR3411;
                 IDigest digest1;
 
                 string digestMethodAlgorithm = "http://www.w3.org/2001/04/xmldsig-more#gost34311";
@@ -752,7 +751,7 @@ namespace Kz.BelvaTro.Xml {
 
                 if (privKey.Algid == 10826)
                 {
-                    signType = 32802;
+                    signType = CpTumar.CALG_TSTRIBOG32;
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
                     digestMethodAlgorithm = digestStribog256;
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog256 + "\"></ds:DigestMethod>";
@@ -760,9 +759,9 @@ namespace Kz.BelvaTro.Xml {
                     signatureMethodAlgorithm = signGost_256;
                     signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_256 + "\"></ds:SignatureMethod>";
                 }
-                else if (privKey.Algid == 10828)
+                else if (privKey.Algid == CpTumar.ECGostSign2015_512)
                 {
-                    signType = 32803;
+                    signType = CpTumar.CALG_TSTRIBOG64;
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
                     digestMethodAlgorithm = digestStribog512;
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog512 + "\"></ds:DigestMethod>";
@@ -775,8 +774,8 @@ namespace Kz.BelvaTro.Xml {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.Gost3411Digest();
                 }
                 digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue1, 0);
+                byte[] digestValue = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(digestValue, 0);
 
                 SignedInfo signedInfo = new SignedInfo();
                 StringBuilder stringBuilder1 = new StringBuilder();
@@ -790,23 +789,23 @@ namespace Kz.BelvaTro.Xml {
                 stringBuilder1.Append("</ds:Transforms>");
                 stringBuilder1.Append(digestMethod);
                 stringBuilder1.Append("<ds:DigestValue>");
-                byte[] bytes2 = Base64.Encode(outvalue1);
+                byte[] bytes2 = Base64.Encode(digestValue);
                 stringBuilder1.Append(Encoding.UTF8.GetString(bytes2));
                 stringBuilder1.Append("</ds:DigestValue>");
                 stringBuilder1.Append("</ds:Reference></ds:SignedInfo>");
                 byte[] bytes3 = Encoding.UTF8.GetBytes(stringBuilder1.ToString());
                 digest1.Reset();
                 digest1.BlockUpdate(bytes3, 0, bytes3.Length);
-                byte[] outvalue2 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue2, 0);
+                byte[] signedInfoDigest = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(signedInfoDigest, 0);
 
                 if (privKey == null)
                 {
                     throw new Exception("Error get keys");
                 }
-                ECGost3410Signer dsa1 = new ECGost3410Signer();
-                dsa1.Init(true, privKey.url);
-                byte[] bytes4 = dsa1.GenerateSignature(outvalue2, signType);
+                ECGost3410Signer signer = new ECGost3410Signer();
+                signer.Init(true, privKey.url);
+                byte[] signatureValue = signer.GenerateSignature(signedInfoDigest, signType);
 
                 XmlTextWriter xtw = new XmlTextWriter(SignedStream, new UTF8Encoding());
 
@@ -872,7 +871,7 @@ namespace Kz.BelvaTro.Xml {
                 XmlAttribute attribute15 = xmlDocument.CreateAttribute("xmlns:ds");
                 attribute15.Value = "http://www.w3.org/2000/09/xmldsig#";
                 node10.Attributes.Append(attribute15);
-                byte[] bytes5 = Base64.Encode(outvalue1);
+                byte[] bytes5 = Base64.Encode(digestValue);
                 string @string1 = Encoding.UTF8.GetString(bytes5);
                 XmlText xmlText1 = xmlDocument.CreateTextNode("");
                 xmlText1.AppendData(@string1);
@@ -885,7 +884,7 @@ namespace Kz.BelvaTro.Xml {
                 XmlAttribute attribute16 = xmlDocument.CreateAttribute("xmlns:ds");
                 attribute16.Value = "http://www.w3.org/2000/09/xmldsig#";
                 node11.Attributes.Append(attribute16);
-                byte[] bytes6 = Base64.Encode(bytes4);
+                byte[] bytes6 = Base64.Encode(signatureValue);
                 string @string2 = Encoding.UTF8.GetString(bytes6);
                 XmlText xmlText2 = xmlDocument.CreateTextNode("");
                 xmlText2.AppendData(@string2);
@@ -942,13 +941,13 @@ namespace Kz.BelvaTro.Xml {
                 tag = "xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"";
                 stringArray[num] = tag;
                 IComparer comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                System.Array.Sort((System.Array)stringArray, comparer);
+                System.Array.Sort(stringArray, comparer);
                 if (stringArray[stringArray.Length - 1].Substring(0, 6) == "xmlns=")
                 {
                     string[] stringArray2 = new string[stringArray.Length];
                     stringArray2[0] = stringArray[stringArray.Length - 1];
-                    System.Array.Copy((System.Array)stringArray, 0, (System.Array)stringArray2, 1, stringArray.Length - 1);
-                    System.Array.Copy((System.Array)stringArray2, (System.Array)stringArray, stringArray2.Length);
+                    System.Array.Copy(stringArray, 0, stringArray2, 1, stringArray.Length - 1);
+                    System.Array.Copy(stringArray2, stringArray, stringArray2.Length);
                 }
                 if (attributeCollection1.Count > 0)
                 {
@@ -963,7 +962,7 @@ namespace Kz.BelvaTro.Xml {
                         }
                     }
                     comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                    System.Array.Sort((System.Array)stringArray2, comparer);
+                    System.Array.Sort(stringArray2, comparer);
                     for (int index = 0, i = 0; index < stringArray.Length; ++index, ++i)
                     {
                         if (stringArray[index] == null)
@@ -1011,20 +1010,19 @@ namespace Kz.BelvaTro.Xml {
 
                 XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName(refNmsp);
                 XmlDsigC14NTransform c14ntr = new XmlDsigC14NTransform(false);
-                c14ntr.LoadInput((object)elementsByTagName);
+                c14ntr.LoadInput(elementsByTagName);
                 Type[] outputTypes = c14ntr.OutputTypes;
 
-                string signedInfo1 = "";
+                string canonicalXml = "";
                 for (int index = 0; index < outputTypes.Length; ++index)
                 {
                     if (outputTypes[index] == typeof(Stream))
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream);
-                            signedInfo1 = streamReader.ReadToEnd();
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream);
+                            canonicalXml = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
                             break;
@@ -1039,23 +1037,22 @@ namespace Kz.BelvaTro.Xml {
                     else
                         c14ntr.GetOutput();
                 }
-                signedInfo1 = signedInfo1.Replace("</" + refNmsp + ">", "");
-                signedInfo1 = signedInfo1.Replace(">", " id=\"" + refId + "\">");
+                canonicalXml = canonicalXml.Replace("</" + refNmsp + ">", "");
+                canonicalXml = canonicalXml.Replace(">", " id=\"" + refId + "\">");
 
-                string headSignature = signedInfo1;
-                signedInfo1 = "";
+                string headSignature = canonicalXml;
+                canonicalXml = "";
 
-                c14ntr.LoadInput((object)xmlDocument);
+                c14ntr.LoadInput(xmlDocument);
                 for (int index = 0; index < outputTypes.Length; ++index)
                 {
                     if (outputTypes[index] == typeof(Stream))
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream);
-                            signedInfo1 = streamReader.ReadToEnd();
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream);
+                            canonicalXml = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
                             break;
@@ -1073,18 +1070,18 @@ namespace Kz.BelvaTro.Xml {
                 c14ntr = null;
 
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(signedInfo1);
+                doc.LoadXml(canonicalXml);
                 XmlNodeList list = doc.GetElementsByTagName(refNmsp);
                 string elementContents = list.Item(0).InnerXml;
 
-                signedInfo1 = headSignature + elementContents + "</" + refNmsp + ">";
+                canonicalXml = headSignature + elementContents + "</" + refNmsp + ">";
 
                 string replace = "&#xD;";
-                signedInfo1 = signedInfo1.Replace(replace, "");
+                canonicalXml = canonicalXml.Replace(replace, "");
 
-                byte[] bytes1 = new UTF8Encoding().GetBytes(signedInfo1);
+                byte[] bytes1 = new UTF8Encoding().GetBytes(canonicalXml);
 
-                uint signType = 32797;
+                uint signType = CpTumar.CALG_TGR3411;
                 IDigest digest1;
 
                 string digestMethodAlgorithm = "http://www.w3.org/2001/04/xmldsig-more#gost34311";
@@ -1095,7 +1092,7 @@ namespace Kz.BelvaTro.Xml {
 
                 if (privKey.Algid == 10826)
                 {
-                    signType = 32802;
+                    signType = CpTumar.CALG_TSTRIBOG32;
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
                     digestMethodAlgorithm = digestStribog256;
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog256 + "\"></ds:DigestMethod>";
@@ -1103,9 +1100,9 @@ namespace Kz.BelvaTro.Xml {
                     signatureMethodAlgorithm = signGost_256;
                     signatureMethod = "<ds:SignatureMethod Algorithm=\"" + signGost_256 + "\"></ds:SignatureMethod>";
                 }
-                else if (privKey.Algid == 10828)
+                else if (privKey.Algid == CpTumar.ECGostSign2015_512)
                 {
-                    signType = 32803;
+                    signType = CpTumar.CALG_TSTRIBOG64;
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
                     digestMethodAlgorithm = digestStribog512;
                     digestMethod = "<ds:DigestMethod Algorithm=\"" + digestStribog512 + "\"></ds:DigestMethod>";
@@ -1118,8 +1115,8 @@ namespace Kz.BelvaTro.Xml {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.Gost3411Digest();
                 }
                 digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue1, 0);
+                byte[] digestValue = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(digestValue, 0);
 
                 SignedInfo signedInfo = new SignedInfo();
                 StringBuilder stringBuilder1 = new StringBuilder();
@@ -1133,19 +1130,19 @@ namespace Kz.BelvaTro.Xml {
                 stringBuilder1.Append("</ds:Transforms>");
                 stringBuilder1.Append(digestMethod);
                 stringBuilder1.Append("<ds:DigestValue>");
-                byte[] bytes2 = Base64.Encode(outvalue1);
+                byte[] bytes2 = Base64.Encode(digestValue);
                 stringBuilder1.Append(Encoding.UTF8.GetString(bytes2));
                 stringBuilder1.Append("</ds:DigestValue>");
                 stringBuilder1.Append("</ds:Reference></ds:SignedInfo>");
                 byte[] bytes3 = Encoding.UTF8.GetBytes(stringBuilder1.ToString());
                 digest1.Reset();
                 digest1.BlockUpdate(bytes3, 0, bytes3.Length);
-                byte[] outvalue2 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue2, 0);
+                byte[] signedInfoDigest = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(signedInfoDigest, 0);
 
-                ECGost3410Signer dsa1 = new ECGost3410Signer();
-                dsa1.Init(true, privKey.hProv, privKey.hKey);
-                byte[] bytes4 = dsa1.GenerateSignature(outvalue2, signType);
+                ECGost3410Signer signer = new ECGost3410Signer();
+                signer.Init(true, privKey.hProv, privKey.hKey);
+                byte[] signatureValue = signer.GenerateSignature(signedInfoDigest, signType);
 
                 privKey = null;
 
@@ -1211,7 +1208,7 @@ namespace Kz.BelvaTro.Xml {
                 XmlAttribute attribute15 = xmlDocument.CreateAttribute("xmlns:ds");
                 attribute15.Value = "http://www.w3.org/2000/09/xmldsig#";
                 node10.Attributes.Append(attribute15);
-                byte[] bytes5 = Base64.Encode(outvalue1);
+                byte[] bytes5 = Base64.Encode(digestValue);
                 string @string1 = Encoding.UTF8.GetString(bytes5);
                 XmlText xmlText1 = xmlDocument.CreateTextNode("");
                 xmlText1.AppendData(@string1);
@@ -1224,7 +1221,7 @@ namespace Kz.BelvaTro.Xml {
                 XmlAttribute attribute16 = xmlDocument.CreateAttribute("xmlns:ds");
                 attribute16.Value = "http://www.w3.org/2000/09/xmldsig#";
                 node11.Attributes.Append(attribute16);
-                byte[] bytes6 = Base64.Encode(bytes4);
+                byte[] bytes6 = Base64.Encode(signatureValue);
                 string @string2 = Encoding.UTF8.GetString(bytes6);
                 XmlText xmlText2 = xmlDocument.CreateTextNode("");
                 xmlText2.AppendData(@string2);
@@ -1325,7 +1322,7 @@ namespace Kz.BelvaTro.Xml {
                 bool isGost = false;
                 uHashSize = 32;
                 uSessionSize = 64;
-                sign_type = 32797;
+                sign_type = CpTumar.CALG_TGR3411;
                 foreach (XmlNode el in elGostType)
                 {
                     foreach (XmlAttribute attrCurrent in el.Attributes)
@@ -1337,14 +1334,14 @@ namespace Kz.BelvaTro.Xml {
                         if (attrCurrent.Value == signGost_256)
                         {
                             isGost = true;
-                            sign_type = 32802;
+                            sign_type = CpTumar.CALG_TSTRIBOG32;
                         }
                         if (attrCurrent.Value == signGost_512)
                         {
                             isGost = true;
                             uHashSize = 64;
                             uSessionSize = 128;
-                            sign_type = 32803;
+                            sign_type = CpTumar.CALG_TSTRIBOG64;
                         }
 
                     }
@@ -1403,13 +1400,13 @@ namespace Kz.BelvaTro.Xml {
                 }
                 stringArray[num] = canNmsp;
                 IComparer comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                System.Array.Sort((System.Array)stringArray, comparer);
+                System.Array.Sort(stringArray, comparer);
                 if (stringArray[stringArray.Length - 1].Substring(0, 6) == "xmlns=")
                 {
                     string[] stringArray2 = new string[stringArray.Length];
                     stringArray2[0] = stringArray[stringArray.Length - 1];
-                    System.Array.Copy((System.Array)stringArray, 0, (System.Array)stringArray2, 1, stringArray.Length - 1);
-                    System.Array.Copy((System.Array)stringArray2, (System.Array)stringArray, stringArray2.Length);
+                    System.Array.Copy(stringArray, 0, stringArray2, 1, stringArray.Length - 1);
+                    System.Array.Copy(stringArray2, stringArray, stringArray2.Length);
                 }
                 if (attributeCollection.Count > 0)
                 {
@@ -1424,7 +1421,7 @@ namespace Kz.BelvaTro.Xml {
                         }
                     }
                     comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                    System.Array.Sort((System.Array)stringArray2, comparer);
+                    System.Array.Sort(stringArray2, comparer);
                     for (int o = 0, i = 0; o < stringArray.Length; ++o, ++i)
                     {
                         if (stringArray[o] == null)
@@ -1451,20 +1448,19 @@ namespace Kz.BelvaTro.Xml {
 
                 XmlDsigC14NTransform c14ntr = new XmlDsigC14NTransform(false);
                 MemoryStream tStream2 = new MemoryStream(new UTF8Encoding().GetBytes(tBytes));
-                c14ntr.LoadInput((object)tStream2);
+                c14ntr.LoadInput(tStream2);
                 tStream2.Close();
                 Type[] outputTypes = c14ntr.OutputTypes;
-                string signedInfo1 = "";
+                string canonicalXml = "";
                 for (int index2 = 0; index2 < outputTypes.Length; ++index2)
                 {
                     if (outputTypes[index2] == typeof(Stream))
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream, (Encoding)new UTF8Encoding());
-                            signedInfo1 = streamReader.ReadToEnd();
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream, new UTF8Encoding());
+                            canonicalXml = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
                             break;
@@ -1561,15 +1557,15 @@ namespace Kz.BelvaTro.Xml {
                 X509Certificate x509Certificate = new X509CertificateParser().ReadCertificate(cert);
                 SignerName = x509Certificate.SubjectDN.ToString();
 
-                byte[] bytes1 = new UTF8Encoding().GetBytes(signedInfo1);
+                byte[] bytes1 = new UTF8Encoding().GetBytes(canonicalXml);
 
                 IDigest digest1;
 
-                if(sign_type == 32802)
+                if(sign_type == CpTumar.CALG_TSTRIBOG32)
                 {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
                 }
-                else if (sign_type == 32803)
+                else if (sign_type == CpTumar.CALG_TSTRIBOG64)
                 {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
                 }
@@ -1579,18 +1575,18 @@ namespace Kz.BelvaTro.Xml {
                 }
                 
                 digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue1, 0);
+                byte[] digestValue = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(digestValue, 0);
 
-                bool bcomp = false;
-                for (int i = 0; i < outvalue1.Length; i++)
+                bool hashDiffers = false;
+                for (int i = 0; i < digestValue.Length; i++)
                 {
-                    if (outvalue1[i] != hashOut[i])
+                    if (digestValue[i] != hashOut[i])
                     {
-                        bcomp = true;
+                        hashDiffers = true;
                     }
                 }
-                if (bcomp)
+                if (hashDiffers)
                 {
                     throw new Exception("Bad hash");
                 }
@@ -1621,80 +1617,80 @@ namespace Kz.BelvaTro.Xml {
             bool result = false;
             try
             {
-                IDigest digest1;
-                uint sign_type = 32797;
-                string digestMethod = "SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34310-gost34311\"></";
-                string signMethod = "DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34311\"></";
+                IDigest digest;
+                uint sign_type = CpTumar.CALG_TGR3411;
+                string signatureMethod = "SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34310-gost34311\"></";
+                string digestMethod = "DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#gost34311\"></";
                 AsymmetricKeyParameter pubKey = cert.GetPublicKey();
 
                 if (pubKey.Algid == 10826)
                 {
-                    digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
-                    sign_type = 32802;
-                    digestMethod = "SignatureMethod Algorithm=\"" + signGost_256 + "\"></";
-                    signMethod = "DigestMethod Algorithm=\"" + digestStribog256 + "\"></";
+                    digest = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
+                    sign_type = CpTumar.CALG_TSTRIBOG32;
+                    signatureMethod = "SignatureMethod Algorithm=\"" + signGost_256 + "\"></";
+                    digestMethod = "DigestMethod Algorithm=\"" + digestStribog256 + "\"></";
                 }
-                else if (pubKey.Algid == 10828)
+                else if (pubKey.Algid == CpTumar.ECGostSign2015_512)
                 {
-                    digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
-                    sign_type = 32803;
-                    digestMethod = "SignatureMethod Algorithm=\"" + signGost_512 + "\"></";
-                    signMethod = "DigestMethod Algorithm=\"" + digestStribog512 + "\"></";
+                    digest = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
+                    sign_type = CpTumar.CALG_TSTRIBOG64;
+                    signatureMethod = "SignatureMethod Algorithm=\"" + signGost_512 + "\"></";
+                    digestMethod = "DigestMethod Algorithm=\"" + digestStribog512 + "\"></";
                 }
                 else
                 {
-                    digest1 = new Kz.BelvaTro.Crypto.Digests.Gost3411Digest();
-                    sign_type = 32797;
+                    digest = new Kz.BelvaTro.Crypto.Digests.Gost3411Digest();
+                    sign_type = CpTumar.CALG_TGR3411;
                 }
 
-                string ds1 = "";
+                string dsPrefix = "";
                 if (without_ds == 0)
                 {
-                    ds1 = "ds:";
+                    dsPrefix = "ds:";
                 }
                 else
                 {
-                    ds1 = "";
+                    dsPrefix = "";
                 }
 
-                StringBuilder stringBuilder1 = new StringBuilder();
-                stringBuilder1.Append("<").Append(ds1).Append("SignedInfo")
+                StringBuilder signedInfoXml = new StringBuilder();
+                signedInfoXml.Append("<").Append(dsPrefix).Append("SignedInfo")
                  .Append(sign_info_attr).Append(">").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append("CanonicalizationMethod Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315\"></").Append(ds1).Append("CanonicalizationMethod>").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append(digestMethod).Append(ds1).Append("SignatureMethod>").Append(enter);
-                stringBuilder1.Append("");
+                signedInfoXml.Append("<").Append(dsPrefix).Append("CanonicalizationMethod Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315\"></").Append(dsPrefix).Append("CanonicalizationMethod>").Append(enter);
+                signedInfoXml.Append("<").Append(dsPrefix).Append(signatureMethod).Append(dsPrefix).Append("SignatureMethod>").Append(enter);
+                signedInfoXml.Append("");
                 if (string.IsNullOrEmpty(signed_tag))
                 {
-                    stringBuilder1.Append("<").Append(ds1).Append("Reference URI=\"\">").Append(enter);
+                    signedInfoXml.Append("<").Append(dsPrefix).Append("Reference URI=\"\">").Append(enter);
                 }
                 else if (!signed_tag.StartsWith("#"))
                 {
-                    stringBuilder1.Append("<").Append(ds1).Append("Reference URI=\"").Append("#").Append(signed_tag).Append("\">").Append(enter);
+                    signedInfoXml.Append("<").Append(dsPrefix).Append("Reference URI=\"").Append("#").Append(signed_tag).Append("\">").Append(enter);
                 }
                 else
                 {
-                    stringBuilder1.Append("<").Append(ds1).Append("Reference URI=\"").Append(signed_tag).Append("\">").Append(enter);
+                    signedInfoXml.Append("<").Append(dsPrefix).Append("Reference URI=\"").Append(signed_tag).Append("\">").Append(enter);
                 }
-                stringBuilder1.Append("<").Append(ds1).Append("Transforms>").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append("Transform Algorithm=\"http://www.w3.org/2000/09/xmldsig#enveloped-signature\"></").Append(ds1).Append("Transform>").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append("Transform Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315#WithComments\"></").Append(ds1).Append("Transform>").Append(enter);
-                stringBuilder1.Append("</").Append(ds1).Append("Transforms>").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append(signMethod).Append(ds1).Append("DigestMethod>").Append(enter);
-                stringBuilder1.Append("<").Append(ds1).Append("DigestValue>");
-                stringBuilder1.Append(hashRead);
-                stringBuilder1.Append("</").Append(ds1).Append("DigestValue>").Append(enter);
-                stringBuilder1.Append("</").Append(ds1).Append("Reference>").Append(enter)
-                         .Append("</").Append(ds1).Append("SignedInfo>");
+                signedInfoXml.Append("<").Append(dsPrefix).Append("Transforms>").Append(enter);
+                signedInfoXml.Append("<").Append(dsPrefix).Append("Transform Algorithm=\"http://www.w3.org/2000/09/xmldsig#enveloped-signature\"></").Append(dsPrefix).Append("Transform>").Append(enter);
+                signedInfoXml.Append("<").Append(dsPrefix).Append("Transform Algorithm=\"http://www.w3.org/TR/2001/REC-xml-c14n-20010315#WithComments\"></").Append(dsPrefix).Append("Transform>").Append(enter);
+                signedInfoXml.Append("</").Append(dsPrefix).Append("Transforms>").Append(enter);
+                signedInfoXml.Append("<").Append(dsPrefix).Append(digestMethod).Append(dsPrefix).Append("DigestMethod>").Append(enter);
+                signedInfoXml.Append("<").Append(dsPrefix).Append("DigestValue>");
+                signedInfoXml.Append(hashRead);
+                signedInfoXml.Append("</").Append(dsPrefix).Append("DigestValue>").Append(enter);
+                signedInfoXml.Append("</").Append(dsPrefix).Append("Reference>").Append(enter)
+                         .Append("</").Append(dsPrefix).Append("SignedInfo>");
 
 
-                byte[] bytes1 = System.Text.Encoding.UTF8.GetBytes(stringBuilder1.ToString());
-                digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue1, 0);
+                byte[] bytes1 = System.Text.Encoding.UTF8.GetBytes(signedInfoXml.ToString());
+                digest.BlockUpdate(bytes1, 0, bytes1.Length);
+                byte[] signedInfoDigest = new byte[digest.GetDigestSize()];
+                digest.DoFinal(signedInfoDigest, 0);
 
 
-                ECGost3410Signer dsa1 = new ECGost3410Signer();
-                dsa1.Init(false, pubKey.hProv, pubKey.hKey);
+                ECGost3410Signer signer = new ECGost3410Signer();
+                signer.Init(false, pubKey.hProv, pubKey.hKey);
 
                 byte[] iR = new byte[sign_ex.Length / 2];
                 byte[] iS = new byte[sign_ex.Length / 2];
@@ -1711,14 +1707,14 @@ namespace Kz.BelvaTro.Xml {
                     counter++;
                 }
 
-                if (!dsa1.VerifySignature(outvalue1, sign_ex, sign_type))
+                if (!signer.VerifySignature(signedInfoDigest, sign_ex, sign_type))
                 {
                     byte[] R_S = new byte[sign_ex.Length];
 
                     Array.Copy(iS, 0, R_S, 0, iS.Length);
                     Array.Copy(iR, 0, R_S, iS.Length, iR.Length);
 
-                    if (!dsa1.VerifySignature(outvalue1, R_S, sign_type))
+                    if (!signer.VerifySignature(signedInfoDigest, R_S, sign_type))
                     {
                         Array.Reverse(iR);
                         Array.Reverse(iS);
@@ -1727,12 +1723,12 @@ namespace Kz.BelvaTro.Xml {
                         Array.Copy(iR, 0, rev_R_S, 0, iR.Length);
                         Array.Copy(iS, 0, rev_R_S, iR.Length, iS.Length);
 
-                        if (!dsa1.VerifySignature(outvalue1, rev_R_S, sign_type))
+                        if (!signer.VerifySignature(signedInfoDigest, rev_R_S, sign_type))
                         {
                             byte[] rev_R_S2 = new byte[sign_ex.Length];
                             Array.Copy(iS, 0, rev_R_S2, 0, iS.Length);
                             Array.Copy(iR, 0, rev_R_S2, iS.Length, iR.Length);
-                            if (!dsa1.VerifySignature(outvalue1, rev_R_S2, sign_type))
+                            if (!signer.VerifySignature(signedInfoDigest, rev_R_S2, sign_type))
                             {
                                 throw new Exception("Bad Signature");
                             }
@@ -1752,16 +1748,16 @@ namespace Kz.BelvaTro.Xml {
         private bool CheckReference(XmlDocument xmlDocument)
         {
             signed_tag = "";
-            XmlNodeList elGostType = xmlDocument.GetElementsByTagName("Reference");
-            if (elGostType.Count == 0)
+            XmlNodeList references = xmlDocument.GetElementsByTagName("Reference");
+            if (references.Count == 0)
             {
-                elGostType = xmlDocument.GetElementsByTagName("ds:Reference");
+                references = xmlDocument.GetElementsByTagName("ds:Reference");
             }
-            if (elGostType.Count == 0)
+            if (references.Count == 0)
             {
                 return false;
             }
-            foreach (XmlNode el in elGostType)
+            foreach (XmlNode el in references)
             {
                 foreach (XmlAttribute attrCurrent in el.Attributes)
                 {
@@ -1860,13 +1856,13 @@ namespace Kz.BelvaTro.Xml {
                 }
                 stringArray[num] = canNmsp;
                 IComparer comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                System.Array.Sort((System.Array)stringArray, comparer);
+                System.Array.Sort(stringArray, comparer);
                 if (stringArray[stringArray.Length - 1].Substring(0, 6) == "xmlns=")
                 {
                     string[] stringArray2 = new string[stringArray.Length];
                     stringArray2[0] = stringArray[stringArray.Length - 1];
-                    System.Array.Copy((System.Array)stringArray, 0, (System.Array)stringArray2, 1, stringArray.Length - 1);
-                    System.Array.Copy((System.Array)stringArray2, (System.Array)stringArray, stringArray2.Length);
+                    System.Array.Copy(stringArray, 0, stringArray2, 1, stringArray.Length - 1);
+                    System.Array.Copy(stringArray2, stringArray, stringArray2.Length);
                 }
                 if (attributeCollection.Count > 0)
                 {
@@ -1881,7 +1877,7 @@ namespace Kz.BelvaTro.Xml {
                         }
                     }
                     comparer = new MyStringComparer(CompareInfo.GetCompareInfo("en-US"), CompareOptions.StringSort);
-                    System.Array.Sort((System.Array)stringArray2, comparer);
+                    System.Array.Sort(stringArray2, comparer);
                     for (int index = 0, i = 0; index < stringArray.Length; ++index, ++i)
                     {
                         if (stringArray[index] == null)
@@ -1931,7 +1927,7 @@ namespace Kz.BelvaTro.Xml {
                 tStream.Close();
                 XmlNodeList elementsByTagName = xmlDocument2.GetElementsByTagName(refNmsp);
                 XmlDsigC14NTransform c14ntr = new XmlDsigC14NTransform(false);
-                c14ntr.LoadInput((object)elementsByTagName);
+                c14ntr.LoadInput(elementsByTagName);
                 Type[] outputTypes = c14ntr.OutputTypes;
 
                 string headSignature = "";
@@ -1941,9 +1937,8 @@ namespace Kz.BelvaTro.Xml {
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream, (Encoding)new UTF8Encoding());
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream, new UTF8Encoding());
                             headSignature = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
@@ -1964,16 +1959,15 @@ namespace Kz.BelvaTro.Xml {
 
                 headSignature = "";
 
-                c14ntr.LoadInput((object)xmlDocument2);
+                c14ntr.LoadInput(xmlDocument2);
                 for (int index = 0; index < outputTypes.Length; ++index)
                 {
                     if (outputTypes[index] == typeof(Stream))
                     {
                         try
                         {
-                            Type sType = typeof(Stream);
-                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(sType);
-                            StreamReader streamReader = new StreamReader((Stream)memoryStream);
+                            MemoryStream memoryStream = (MemoryStream)c14ntr.GetOutput(typeof(Stream));
+                            StreamReader streamReader = new StreamReader(memoryStream);
                             headSignature = streamReader.ReadToEnd();
                             memoryStream.Close();
                             streamReader.Close();
@@ -2021,12 +2015,12 @@ namespace Kz.BelvaTro.Xml {
                     {
                         if (i2 == 0)
                         {
-                            byte[] tCert = new byte[200];
-                            int n = reader.ReadBase64(tCert, 0, tCert.Length);
+                            byte[] buffer = new byte[200];
+                            int n = reader.ReadBase64(buffer, 0, buffer.Length);
                             sign = new byte[n];
                             for (int i = 0; i < n; i++)
                             {
-                                sign[i] = tCert[i];
+                                sign[i] = buffer[i];
                             }
                         }
                     }
@@ -2034,12 +2028,12 @@ namespace Kz.BelvaTro.Xml {
                     {
                         if (i3 == 0)
                         {
-                            byte[] tCert = new byte[3000];
-                            int n = reader.ReadBase64(tCert, 0, tCert.Length);
+                            byte[] buffer = new byte[3000];
+                            int n = reader.ReadBase64(buffer, 0, buffer.Length);
                             cert = new byte[n];
                             for (int i = 0; i < n; i++)
                             {
-                                cert[i] = tCert[i];
+                                cert[i] = buffer[i];
                             }
 
                         }
@@ -2057,7 +2051,7 @@ namespace Kz.BelvaTro.Xml {
                 {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(32);
                 }
-                else if (pubKey.Algid == 10828)
+                else if (pubKey.Algid == CpTumar.ECGostSign2015_512)
                 {
                     digest1 = new Kz.BelvaTro.Crypto.Digests.STRIBOGDigest(64);
                 }
@@ -2067,21 +2061,21 @@ namespace Kz.BelvaTro.Xml {
                 }
 
                 digest1.BlockUpdate(bytes1, 0, bytes1.Length);
-                byte[] outvalue1 = new byte[digest1.GetDigestSize()];
-                digest1.DoFinal(outvalue1, 0);
+                byte[] digestValue = new byte[digest1.GetDigestSize()];
+                digest1.DoFinal(digestValue, 0);
                 digest1.Dispose();
 
-                bool bcomp = false;
-                for (int i = 0; i < outvalue1.Length; i++)
+                bool hashDiffers = false;
+                for (int i = 0; i < digestValue.Length; i++)
                 {
-                    if (outvalue1[i] != hashOut[i])
+                    if (digestValue[i] != hashOut[i])
                     {
-                        bcomp = true;
+                        hashDiffers = true;
                     }
                 }
                 SignerName = x509Certificate.SubjectDN.ToString();
 
-                if (bcomp)
+                if (hashDiffers)
                 {
                     throw new Exception("Bad hash");
                 }
