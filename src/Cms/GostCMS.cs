@@ -101,7 +101,7 @@ namespace Kz.BelvaTro.Cms
         /// </summary>
         public bool VerifyCMS()
         {
-            bool trust_ca=false;
+            bool verified=false;
 
             //Валидация входных данных
             if (input == null) throw new ArgumentNullException("input");
@@ -167,17 +167,17 @@ namespace Kz.BelvaTro.Cms
                             unsignedAttributes = CmsAttributeAsn1Converter.FromAsn1(signer.UnsignedAttributes);
                         }
 
-                        trust_ca=true;
+                        verified=true;
                         break;
                     }
                     else
                     {
-                        trust_ca=false;
+                        verified=false;
                     }
                 }
             }
 
-            return trust_ca;
+            return verified;
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace Kz.BelvaTro.Cms
         {
             //Parse a CMS SignedData message
             CmsSignedDataParser sp = new CmsSignedDataParser(input);
-            CmsSignedData gen = new CmsSignedData(input);
+            CmsSignedData signedData = new CmsSignedData(input);
             CmsTypedStream signedContent = sp.GetSignedContent();
 
             if (signedContent != null)
@@ -216,9 +216,9 @@ namespace Kz.BelvaTro.Cms
             signerStoreReplacement = new SignerInformationStore(signerInfos.GetSigners().Select(s => s == signerInfo ? sigPart : s).ToList());
             
             //Replace the signers within the CMS SignedData object with our updated store
-            gen = CmsSignedData.ReplaceSigners(gen, signerStoreReplacement);
+            signedData = CmsSignedData.ReplaceSigners(signedData, signerStoreReplacement);
 
-            output = gen.GetEncoded();
+            output = signedData.GetEncoded();
         }
 
         //

@@ -87,7 +87,7 @@ namespace Kz.BelvaTro.OCSP
                 uint paramlen = (uint)param.Length;
                 if (!CpTumar.CPGetKeyParam(hProv, hKey, KP_OCSP_TYPE, param, ref paramlen, 0))
                     throw new Win32Exception(CpTumar.GetLastErrorCSP(hProv));
-                switch ((UInt32)BitConverter.ToUInt16(param, 0))
+                switch (BitConverter.ToUInt16(param, 0))
                 {
                     case 0:
                         {
@@ -103,7 +103,7 @@ namespace Kz.BelvaTro.OCSP
                             byte[] paramRefrTime = new byte[paramlen];
                             if (!CpTumar.CPGetKeyParam(hProv, hKey, KP_OCSP_REFRESH_TIME, paramRefrTime, ref paramlen, 0))
                                 throw new Win32Exception(CpTumar.GetLastErrorCSP(hProv));
-                            refr_time = UTF8Encoding.ASCII.GetString(paramRefrTime);
+                            refr_time = Encoding.ASCII.GetString(paramRefrTime);
                             // Получения причины отзыва
                             paramlen = 4;
                             param = new byte[4];
